@@ -9,6 +9,7 @@ using GenetecVideoManager.Rest;
 using GenetecVideoManager.Services;
 using GenetecVideoManager.Utility;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using SuperSocket.SocketBase;
 using SuperSocket.SocketBase.Config;
 using SuperSocket.SocketEngine;
@@ -26,6 +27,7 @@ using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using CommandType = GenetecVideoManager.DataModel.CommandType;
 
 namespace GenetecVideoManager
 {
@@ -106,6 +108,7 @@ namespace GenetecVideoManager
             InitDownloadFunction();
             InitializeEngine();
             InitManagers();
+            TaskCount(_cancellationToken.Token);
         }
 
         /// <summary>
@@ -117,6 +120,7 @@ namespace GenetecVideoManager
             {
                 DownloadRepository.StopAll();
                 _cancellationToken.Cancel();
+                GenetecWebServer.StopServer();
                 _serverTask.Dispose();
             }
             catch { }
@@ -176,7 +180,7 @@ namespace GenetecVideoManager
             }
             catch (Exception ex)
             {
-                Logger.Instance.Warning($"Error on download function initialize.", ex);
+                Logger.Instance.Warning($"Error on download function initialize.", null, ex);
             }
         }
 
@@ -236,7 +240,7 @@ namespace GenetecVideoManager
             }
             catch (Exception ex)
             {
-                Logger.Instance.Warning($"Error on Manage Old Download Completed.", ex);
+                Logger.Instance.Warning($"Error on Manage Old Download Completed.", null, ex);
             }
         }
 
@@ -270,7 +274,7 @@ namespace GenetecVideoManager
             }
             catch (Exception ex)
             {
-                Logger.Instance.Warning("Error on cleaning snapshot folder.", ex);
+                Logger.Instance.Warning("Error on cleaning snapshot folder.", null, ex);
             }
         }
         #endregion
@@ -354,7 +358,7 @@ namespace GenetecVideoManager
                     }
                     catch (Exception ex)
                     {
-                        Logger.Instance.Warning("Server logon failed", ex);
+                        Logger.Instance.Warning("Server logon failed", null, ex);
                     }
 
                     Thread.Sleep(_cfgGenetecServerReconnectInterval * 1000);
@@ -435,7 +439,7 @@ namespace GenetecVideoManager
                 }
                 catch (Exception ex)
                 {
-                    Logger.Instance.Warning("unable to read TLS Section", ex);
+                    Logger.Instance.Warning("unable to read TLS Section", null, ex);
                     _cfgUseTLS = false;
                 }
 
@@ -447,7 +451,7 @@ namespace GenetecVideoManager
                 }
                 catch (Exception ex)
                 {
-                    Logger.Instance.Warning($"unable to read WebSocketServerPort key", ex);
+                    Logger.Instance.Warning($"unable to read WebSocketServerPort key", null, ex);
                 }
 
                 try
@@ -456,7 +460,7 @@ namespace GenetecVideoManager
                 }
                 catch (Exception ex)
                 {
-                    Logger.Instance.Warning($"unable to read WebSocketServerMaxConnections key", ex);
+                    Logger.Instance.Warning($"unable to read WebSocketServerMaxConnections key", null, ex);
                 }
 
 
@@ -521,6 +525,140 @@ namespace GenetecVideoManager
             });
         }
 
+        /// <summary>
+        /// Reads one JSON message from a player: a BookmarkCommand has BookmarkOperation, a
+        /// PlayerCommand has Type, and anything else is a VideoRequest for the live video.
+        /// </summary>
+        private void MessageReceivedTask(WebSocketSession session, string value)
+        {
+            try
+            {
+                var message = JObject.Parse(value);
+
+                if (message.GetValue("BookmarkOperation", StringComparison.OrdinalIgnoreCase) != null)
+                {
+                    ManageBookmarkOperations(session, message.ToObject<BookmarkCommand>());
+                    return;
+                }
+
+                if (message.GetValue("Type", StringComparison.OrdinalIgnoreCase) != null)
+                {
+                    ManagePlayerCommand(session, message.ToObject<PlayerCommand>());
+                    return;
+                }
+
+                var request = message.ToObject<VideoRequest>();
+                ManageVideoRequest(session, request);
+
+                if (Guid.TryParse(request.CameraId, out Guid cameraId) && CameraList.ContainsKey(cameraId))
+                {
+                    videoStreamManager.StartLive(session, cameraId);
+
+                    var ptzCoordsProvider = ptzManager.AddSession(cameraId, session.SessionID);
+                    if (CameraList[cameraId].IsPtz)
+                    {
+                        WebSocketSendMessage(session, PlayerMessageType.PresetList, ptzCoordsProvider.GetPresets());
+                        WebSocketSendMessage(session, PlayerMessageType.PresetTourList, ptzCoordsProvider.GetPresetTours());
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Warning("Web socket message not handled: {0}", null, ex, value);
+            }
+        }
+
+        private void ManagePlayerCommand(WebSocketSession session, PlayerCommand command)
+        {
+            var videoStreamProvider = videoStreamManager.GetVideoStreamProvider(session.SessionID);
+
+            switch (command.Type)
+            {
+                case CommandType.Download:
+                case CommandType.CancelDownload:
+                    ManageDownloadCommand(session, command);
+                    break;
+
+                case CommandType.Playback:
+                    var startTimeVideo = GetCommandDateUtc(command);
+                    ManagePlaybackVideoRequest(session, new VideoRequest { CameraId = command.CameraId, UserID = command.UserID }, startTimeVideo);
+                    if (Guid.TryParse(command.CameraId, out Guid cameraId) && CameraList.ContainsKey(cameraId))
+                    {
+                        videoStreamManager.StartPlayback(session, cameraId, startTimeVideo);
+                    }
+                    break;
+
+                case CommandType.PlaybackSeek:
+                    videoStreamProvider?.Seek(GetCommandDateUtc(command));
+                    break;
+
+                case CommandType.PlaybackStart:
+                    videoStreamProvider?.Start();
+                    break;
+
+                case CommandType.PlaybackPause:
+                    videoStreamProvider?.Pause();
+                    break;
+
+                case CommandType.PlaybackStop:
+                    videoStreamProvider?.Stop();
+                    break;
+
+                case CommandType.Speed:
+                    videoStreamProvider?.SetSpeed(Convert.ToSingle(command.Data, System.Globalization.CultureInfo.InvariantCulture));
+                    break;
+
+                case CommandType.SeekBackOneMin:
+                    videoStreamProvider?.SeekBy(TimeSpan.FromMinutes(-1));
+                    break;
+
+                case CommandType.SeekForwardOneMin:
+                    videoStreamProvider?.SeekBy(TimeSpan.FromMinutes(1));
+                    break;
+
+                case CommandType.PreviousFrame:
+                    videoStreamProvider?.StepFrame(false);
+                    break;
+
+                case CommandType.NextFrame:
+                    videoStreamProvider?.StepFrame(true);
+                    break;
+
+                case CommandType.Snapshot:
+                    var snapshotTmpName = DoSnapshot(session, GetCamera(command.CameraId), GetCommandDateUtc(command));
+                    WebSocketSendMessage(session, PlayerMessageType.Snapshot, GetSnapshotString(snapshotTmpName));
+                    break;
+
+                case CommandType.None:
+                case CommandType.Bookmark:
+                    Logger.Instance.Debug("Command \"{0}\" not handled", null, null, command.Type);
+                    break;
+
+                default:
+                    var camera = GetCamera(command.CameraId);
+                    if (camera == null)
+                    {
+                        WebSocketSendMessage(session, PlayerMessageType.Error, ErrorType.CameraNotConfigured.ToString());
+                        break;
+                    }
+
+                    // A refused ManualLock still goes on, so that a supervisor can take the lock over.
+                    if (CheckForLock(session, command, camera.Guid) || command.Type == CommandType.ManualLock)
+                    {
+                        ManagePtzCommand(session, command, camera);
+                    }
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The command's first date parameter in UTC, or now when it has none.
+        /// </summary>
+        private static DateTime GetCommandDateUtc(PlayerCommand command)
+        {
+            return command.DatesParameters?.FirstOrDefault()?.Value.ToUniversalTime() ?? DateTime.UtcNow;
+        }
+
         private string GetSnapshotString(string snapshotTmpName)
         {
             string res = string.Empty;
@@ -541,7 +679,7 @@ namespace GenetecVideoManager
             }
             catch (Exception ex)
             {
-                Logger.Instance.Warning("Error on read snapshotTmp and convert to string.", ex);
+                Logger.Instance.Warning("Error on read snapshotTmp and convert to string.", null, ex);
             }
             return res;
         }
@@ -626,6 +764,11 @@ namespace GenetecVideoManager
 
                 DownloadRepository.StartDownload(session, _sdkEngine, camera, user, fileName, VideoDownloadHelper.GetDateTimeRange(startDt, endDt));
             }
+            else if (command.Type == CommandType.CancelDownload)
+            {
+                DownloadRepository.StopDownload(user, fileName);
+                WebSocketSendMessage(session, PlayerMessageType.DownloadCancelled, "DownloadCancelled");
+            }
 
         }
 
@@ -633,7 +776,7 @@ namespace GenetecVideoManager
         {
             if (!Guid.TryParse(cameraGuidString, out Guid cameraGuid))
             {
-                Logger.Instance.Warning("Request not valid: CameraId=\"{0}\" is not a valid Guid", cameraGuidString);
+                Logger.Instance.Warning("Request not valid: CameraId=\"{0}\" is not a valid Guid", null, null, cameraGuidString);
                 return null;
             }
 
@@ -736,7 +879,7 @@ namespace GenetecVideoManager
                                 Directory.CreateDirectory(videoManagerSharedPath);
                             }
 
-                            snapshotTmpName = videoManagerSharedPath + "\\" + Path.GetFileName(Path.GetTempFileName());
+                            snapshotTmpName = Path.Combine(videoManagerSharedPath, Path.GetFileName(Path.GetTempFileName()));
 
                             Logger.Instance.Debug("SnapshotTmpName: " + snapshotTmpName);
 
@@ -764,9 +907,43 @@ namespace GenetecVideoManager
             }
             catch (Exception ex)
             {
-                Logger.Instance.Warning("Error on execute DoSnapshot by camera: " + camera.Guid, ex);
+                Logger.Instance.Warning("Error on execute DoSnapshot by camera: " + camera.Guid, null, ex);
             }
             return string.Empty;
+        }
+
+        /// <summary>
+        /// Lets the command through when the camera is free or this session holds its lock, taking
+        /// or renewing the 10 s lock; a manual lock held by this session needs no renewal. Refuses it,
+        /// with a LOCKED status to the sender, when another session holds the lock.
+        /// </summary>
+        private bool CheckForLock(WebSocketSession session, PlayerCommand command, Guid cameraId)
+        {
+            if (!LockManagers.ContainsKey(cameraId))
+            {
+                var newLockManager = new LockManager(cameraId);
+                newLockManager.SetExpirationHandler(OnExpirationDatetimeReached);
+                LockManagers.Add(cameraId, newLockManager);
+            }
+
+            var lockManager = LockManagers[cameraId];
+            if (lockManager.ManualLock && lockManager.SessionID == session.SessionID)
+            {
+                return true;
+            }
+
+            if (!lockManager.IsStillInLock() || lockManager.SessionID == session.SessionID)
+            {
+                GetTemporaryLock(cameraId, session, command, lockManager);
+                return true;
+            }
+
+            Logger.Instance.Info($"{nameof(CheckForLock)} - Command {command.Type} refused to SessionID {session.SessionID} - CameraId {cameraId} is locked by SessionID {lockManager.SessionID}");
+            dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
+            lockStatusMsg.LockStatus = "LOCKED";
+            lockStatusMsg.LockedBy = lockManager.UserFirstName + " " + lockManager.UserLastName;
+            WebSocketSendMessage(session, PlayerMessageType.LockStatus, lockStatusMsg);
+            return false;
         }
 
         private void GetTemporaryLock(Guid cameraId, WebSocketSession session, PlayerCommand command, LockManager lockManager)
@@ -825,7 +1002,7 @@ namespace GenetecVideoManager
 
             if (!Guid.TryParse(req.CameraId, out Guid cameraId))
             {
-                Logger.Instance.Warning("Web Socket - video request not valid: CameraId=\"{0}\" is not a valid Guid", req.CameraId);
+                Logger.Instance.Warning("Web Socket - video request not valid: CameraId=\"{0}\" is not a valid Guid", null, null, req.CameraId);
                 WebSocketSendMessage(session, PlayerMessageType.Error, ErrorType.CameraNotConfigured.ToString());
                 return;
             }
@@ -870,7 +1047,7 @@ namespace GenetecVideoManager
 
             if (!Guid.TryParse(req.CameraId, out Guid cameraId))
             {
-                Logger.Instance.Warning("Web Socket - video request not valid: CameraId=\"{0}\" is not a valid Guid", req.CameraId);
+                Logger.Instance.Warning("Web Socket - video request not valid: CameraId=\"{0}\" is not a valid Guid", null, null, req.CameraId);
                 WebSocketSendMessage(session, PlayerMessageType.Error, ErrorType.CameraNotConfigured.ToString());
                 return;
             }
@@ -1003,7 +1180,7 @@ namespace GenetecVideoManager
                         var horizontalSpeedParameter = command?.Parameters?.FirstOrDefault(x => x.Key == CommandParameterType.HorizontalSpeed.ToString());
                         if (horizontalSpeedParameter == null)
                         {
-                            Logger.Instance.Warning("Command \"{0}\" not valid for camera \"{1}\": missing \"{2}\" parameter", CommandType.StartPanTilt, camera.Guid, CommandParameterType.HorizontalSpeed);
+                            Logger.Instance.Warning("Command \"{0}\" not valid for camera \"{1}\": missing \"{2}\" parameter", null, null, CommandType.StartPanTilt, camera.Guid, CommandParameterType.HorizontalSpeed);
                             RemoveCameraCommandLock(camera.Guid);
                             return;
                         }
@@ -1011,7 +1188,7 @@ namespace GenetecVideoManager
                         var verticalSpeedParameter = command?.Parameters?.FirstOrDefault(x => x.Key == CommandParameterType.VerticalSpeed.ToString());
                         if (verticalSpeedParameter == null)
                         {
-                            Logger.Instance.Warning("Command \"{0}\" not valid for camera \"{1}\": missing \"{2}\" parameter", CommandType.StartPanTilt, camera.Guid, CommandParameterType.VerticalSpeed);
+                            Logger.Instance.Warning("Command \"{0}\" not valid for camera \"{1}\": missing \"{2}\" parameter", null, null, CommandType.StartPanTilt, camera.Guid, CommandParameterType.VerticalSpeed);
                             RemoveCameraCommandLock(camera.Guid);
                             return;
                         }
@@ -1028,22 +1205,22 @@ namespace GenetecVideoManager
 
                         if (verticalSpeedParameter.Value > 0)
                         {
-                            ptzCoordsProvider?.Up((double)verticalSpeedParameter.Value);
+                            ptzCoordsProvider?.Up(verticalSpeedParameter.Value);
                         }
 
                         if (verticalSpeedParameter.Value < 0)
                         {
-                            ptzCoordsProvider?.Down((double)verticalSpeedParameter.Value);
+                            ptzCoordsProvider?.Down(verticalSpeedParameter.Value);
                         }
 
                         if (horizontalSpeedParameter.Value > 0)
                         {
-                            ptzCoordsProvider?.Right((double)horizontalSpeedParameter.Value);
+                            ptzCoordsProvider?.Right(horizontalSpeedParameter.Value);
                         }
 
                         if (horizontalSpeedParameter.Value < 0)
                         {
-                            ptzCoordsProvider?.Left((double)horizontalSpeedParameter.Value);
+                            ptzCoordsProvider?.Left(horizontalSpeedParameter.Value);
                         }
 
                         StartAutoStopCommandTask(camera, command.Type);
@@ -1066,7 +1243,7 @@ namespace GenetecVideoManager
                         var zoomInParameter = command?.Parameters?.FirstOrDefault(x => x.Key == CommandParameterType.ZoomIn.ToString() || x.Key == CommandParameterType.ZoomOut.ToString());
                         if (zoomInParameter == null)
                         {
-                            Logger.Instance.Warning("Command \"{0}\" not valid for camera \"{1}\": missing \"{2}\" or {3} parameter", CommandType.StartZoom, camera.Guid, CommandParameterType.ZoomIn, CommandParameterType.ZoomOut);
+                            Logger.Instance.Warning("Command \"{0}\" not valid for camera \"{1}\": missing \"{2}\" or {3} parameter", null, null, CommandType.StartZoom, camera.Guid, CommandParameterType.ZoomIn, CommandParameterType.ZoomOut);
                             RemoveCameraCommandLock(camera.Guid);
                             return;
                         }
@@ -1112,7 +1289,7 @@ namespace GenetecVideoManager
                         var presetParameter = command?.Parameters?.FirstOrDefault(x => x.Key == CommandParameterType.PresetNumber.ToString());
                         if (presetParameter == null)
                         {
-                            Logger.Instance.Warning("Command \"{0}\" not valid for camera \"{1}\": missing \"{2}\" parameter", CommandType.GoToPreset, camera.Guid, CommandParameterType.PresetNumber);
+                            Logger.Instance.Warning("Command \"{0}\" not valid for camera \"{1}\": missing \"{2}\" parameter", null, null, CommandType.GoToPreset, camera.Guid, CommandParameterType.PresetNumber);
                             RemoveCameraCommandLock(camera.Guid);
                             return;
                         }
@@ -1127,7 +1304,7 @@ namespace GenetecVideoManager
                         var presetTourNumberParameter = command?.Parameters?.FirstOrDefault(x => x.Key == CommandParameterType.PresetTourNumber.ToString());
                         if (presetTourNumberParameter == null)
                         {
-                            Logger.Instance.Warning("Command \"{0}\" not valid for camera \"{1}\": missing \"{2}\" parameter", CommandType.StartPresetTour, camera.Guid, CommandParameterType.PresetTourNumber);
+                            Logger.Instance.Warning("Command \"{0}\" not valid for camera \"{1}\": missing \"{2}\" parameter", null, null, CommandType.StartPresetTour, camera.Guid, CommandParameterType.PresetTourNumber);
                             RemoveCameraCommandLock(camera.Guid);
                             return;
                         }
@@ -1175,7 +1352,7 @@ namespace GenetecVideoManager
             catch (Exception ex)
             {
                 RemoveCameraCommandLock(camera.Guid);
-                Logger.Instance.Warning("Send command \"{0}\" failed for camera \"{1}\": {2}", command.Type, camera.Guid, ex.Message);
+                Logger.Instance.Warning("Send command \"{0}\" failed for camera \"{1}\": {2}", null, null, command.Type, camera.Guid, ex.Message);
             }
         }
 
@@ -1268,13 +1445,13 @@ namespace GenetecVideoManager
 
         private void WebSocketSessionConnected(WebSocketSession session)
         {
-            Logger.Instance.Info("Web socket session open: sessionId={0}", session.SessionID);
+            Logger.Instance.Info("Web socket session open: sessionId={0}", null, null, session.SessionID);
             WebSocketSessionList.Add(session);
         }
 
         private void WebSocketSessionSessionClosed(WebSocketSession session, CloseReason reason)
         {
-            Logger.Instance.Info("Web socket session closed: sessionId={0}, reason={1}", session.SessionID, reason.ToString());
+            Logger.Instance.Info("Web socket session closed: sessionId={0}, reason={1}", null, null, session.SessionID, reason.ToString());
             if (WebSocketSessionCamera.ContainsKey(session.SessionID))
             {
                 Guid cameraGuid = WebSocketSessionCamera[session.SessionID];
@@ -1359,7 +1536,7 @@ namespace GenetecVideoManager
             }
             catch (Exception ex)
             {
-                Logger.Instance.Warning("Retrieval of cameras list failed", ex);
+                Logger.Instance.Warning("Retrieval of cameras list failed", null, ex);
             }
         }
         #endregion
@@ -1376,7 +1553,7 @@ namespace GenetecVideoManager
             }
             catch (Exception ex)
             {
-                Logger.Instance.Warning("WebSocket - Send {0} message failed", type, ex);
+                Logger.Instance.Warning("WebSocket - Send {0} message failed", null, ex, type);
             }
         }
 

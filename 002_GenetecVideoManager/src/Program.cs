@@ -1,6 +1,9 @@
+using log4net.Config;
 using System;
 using System.ServiceProcess;
 using GenetecVideoManager.Utility;
+
+[assembly: XmlConfigurator(Watch = true)]
 
 namespace GenetecVideoManager
 {

@@ -6,8 +6,8 @@ namespace GenetecVideoManager.Rest
     using global::EmbedIO.Routing;
     using global::EmbedIO.WebApi;
 
-    using GenetecVideoManager.Services;
-    using GenetecVideoManager.Utility;
+    using global::GenetecVideoManager.Services;
+    using global::GenetecVideoManager.Utility;
 
     /// <summary>
     /// Every endpoint answers with a plain string, "OK" or a message, rather than an HTTP error
