@@ -1,10 +1,8 @@
 // Replacement for SuperWebSocket / SuperSocket 1.6 as GenetecVideoManager uses them, on WebSocketSharp.
 // This file: SuperWebSocket.WebSocketServer and WebSocketSession, served by WebSocketSharp.Server.WebSocketServer.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using SuperSocket.SocketBase;
@@ -18,7 +16,7 @@ namespace SuperWebSocket
     public delegate void SessionHandler(WebSocketSession session);
     public delegate void SessionHandler<TParam>(WebSocketSession session, TParam value);
 
-    /// <summary>A WebSocket server on the Ip and Port of its ServerConfig, answering on any path.</summary>
+    /// <summary>A WebSocket server on the Ip and Port of its ServerConfig, answering on the path "/".</summary>
     public class WebSocketServer : IWorkItem
     {
         private readonly object sync = new object();
@@ -75,7 +73,6 @@ namespace SuperWebSocket
                     }
 
                     server.AddWebSocketService<Behavior>("/", b => b.Attach(this, server));
-                    ServeAnyPath(server);
                     server.Start();
                     this.server = server;
                 }
@@ -100,23 +97,6 @@ namespace SuperWebSocket
             }
 
             server?.Stop(CloseStatusCode.Away, "server shutdown");
-        }
-
-        /// <summary>
-        /// WebSocketSharp serves a service on its exact path only; swapping its private path table for one whose
-        /// keys all compare equal makes the one service at "/" answer every path.
-        /// </summary>
-        private static void ServeAnyPath(WsServer server)
-        {
-            var field = server.WebSocketServices.GetType().GetField("_hosts", BindingFlags.NonPublic | BindingFlags.Instance);
-            if (field?.GetValue(server.WebSocketServices) is Dictionary<string, WebSocketServiceHost> hosts)
-            {
-                field.SetValue(server.WebSocketServices, new Dictionary<string, WebSocketServiceHost>(hosts, new AnyPath()));
-            }
-            else
-            {
-                System.Diagnostics.Trace.WriteLine("SuperWebSocket: serving path \"/\" only");
-            }
         }
 
         private bool IsStopping(WsServer server)
@@ -190,13 +170,6 @@ namespace SuperWebSocket
         }
     }
 
-    internal sealed class AnyPath : IEqualityComparer<string>
-    {
-        public bool Equals(string x, string y) => true;
-
-        public int GetHashCode(string path) => 0;
-    }
-
     /// <summary>One connected client.</summary>
     public class WebSocketSession
     {
@@ -222,8 +195,5 @@ namespace SuperWebSocket
                 this.socket.Send(message);
             }
         }
-
-        /// <summary>Closes the connection (SessionClosed follows).</summary>
-        public void Close() => this.socket.Close(CloseStatusCode.Normal);
     }
 }
