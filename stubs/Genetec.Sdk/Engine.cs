@@ -169,10 +169,11 @@ public class Engine : IEngine
   void Raise<T>(EventHandler<T> handler, T args, object sender = null) => Safe.Run(() => handler?.Invoke(sender ?? this, args));
 
   // The Camera, VideoUnit or Alarm with this Guid, or null (also while not connected).
+  // Entities stay known from the last directory read while the engine is logged off.
   public Entity GetEntity(Guid guid)
   {
     var data = Data;
-    if (!connected || data == null) return null;
+    if (data == null) return null;
     var record = data.Find(guid);
     if (record == null)
     {
