@@ -419,7 +419,8 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                     // Going online only sets EndTime on the first signal-lost alarm; the entry
                     // stays in the list, and later sends still carry it with its end time.
                     int index = cameraAlarmsDictionary[cameraGuid].FindIndex(x => x.Code == DefaultAlarmCodeForOffline);
-                    if (index >= 0)
+                    // Set once, when the camera is back; later online passes keep that end time.
+                    if (index >= 0 && cameraAlarmsDictionary[cameraGuid][index].EndTime == null)
                     {
                         cameraAlarmsDictionary[cameraGuid][index].EndTime = currentDate;
                     }
