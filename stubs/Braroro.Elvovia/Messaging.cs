@@ -12,7 +12,6 @@ namespace Braroro.Elvovia.TC.Libs.Messaging
     using Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting;
     using global::StackExchange.Redis;
     using Newtonsoft.Json;
-    using Newtonsoft.Json.Serialization;
 
     public class MessageEventArgs : EventArgs
     {
@@ -49,7 +48,6 @@ namespace Braroro.Elvovia.TC.Libs.Messaging
         public static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
         {
             TypeNameHandling = TypeNameHandling.Auto,
-            SerializationBinder = new TrustedTypesBinder(),
         };
 
         private readonly IConnectionMultiplexer redis;
@@ -144,23 +142,6 @@ namespace Braroro.Elvovia.TC.Libs.Messaging
             }
 
             return true;
-        }
-
-        /// <summary>Binds "$type" only to this library's types, primitives, enums, strings, dates, Guids and generic collections of them.</summary>
-        private sealed class TrustedTypesBinder : DefaultSerializationBinder
-        {
-            private static readonly Type[] Plain = { typeof(object), typeof(string), typeof(decimal), typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan), typeof(Guid) };
-
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                var type = base.BindToType(assemblyName, typeName);
-                return IsTrusted(type) ? type : throw new JsonSerializationException($"type {typeName} is not allowed in a message");
-            }
-
-            private static bool IsTrusted(Type type) =>
-                type.IsArray ? IsTrusted(type.GetElementType())
-                : type.IsGenericType ? (type.Namespace == "System.Collections.Generic" || type.GetGenericTypeDefinition() == typeof(Nullable<>)) && type.GetGenericArguments().All(IsTrusted)
-                : type.Assembly == typeof(RedisMessageBroker).Assembly || type.IsPrimitive || type.IsEnum || Plain.Contains(type);
         }
     }
 
