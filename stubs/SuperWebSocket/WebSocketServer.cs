@@ -16,7 +16,7 @@ namespace SuperWebSocket
     public delegate void SessionHandler(WebSocketSession session);
     public delegate void SessionHandler<TParam>(WebSocketSession session, TParam value);
 
-    /// <summary>A WebSocket server on the Ip and Port of its ServerConfig, answering on the path "/".</summary>
+    /// <summary>A WebSocket server on the Ip and Port of its ServerConfig, answering on the path "/"; idle sessions stay open.</summary>
     public class WebSocketServer : IWorkItem
     {
         private readonly object sync = new object();
@@ -62,6 +62,9 @@ namespace SuperWebSocket
                     bool secure = security.Equals("Tls", StringComparison.OrdinalIgnoreCase) || security.Equals("Ssl", StringComparison.OrdinalIgnoreCase);
 
                     var server = new WsServer(address, this.config.Port, secure);
+                    // SuperWebSocket closes no idle session unless its config asks (ClearIdleSession), and this one has no
+                    // such setting: no ping sweep. A closed or broken connection still ends in OnClose.
+                    server.KeepClean = false;
                     server.Log.Output = (data, file) => System.Diagnostics.Trace.WriteLine("WebSocketSharp: " + data.Message);
                     if (secure)
                     {
