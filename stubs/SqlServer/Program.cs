@@ -1,7 +1,8 @@
 // Small replacement for SQL Server, for GenetecVideoManager's UI_Downloads table. It speaks enough
 // TDS 7.4 (MS-TDS) for Mono's managed SqlClient - PRELOGIN without encryption, LOGIN7 (any login),
-// SQL batches, ATTENTION - and lets SQLite do the SQL after rewriting the bits of T-SQL the service
-// uses ([dbo]. prefixes, ISNULL, GETDATE()). Parameterised (RPC) calls and transactions are refused.
+// SQL batches, sp_executesql RPCs (int and nvarchar values, NULL), ATTENTION - and lets SQLite do the SQL
+// after rewriting the bits of T-SQL the service uses ([dbo]. prefixes, ISNULL, GETDATE()), with SQLite
+// binding an RPC's values to its @names. Other RPCs, other value types and transactions are refused.
 // Usage: dotnet SqlServer.dll --db <sqlite file> [--port 14330] [--schema <file.sql>]
 // Listens on 127.0.0.1 only. The schema file is T-SQL in GO-separated batches; batches failing with
 // "already exists" are skipped. Clients need Encrypt=false in their connection string.
@@ -74,7 +75,7 @@ static class Program
     return "";  // dbo.
   });
 
-  static List<Stmt> Run(string tsql, out string error)
+  static List<Stmt> Run(string tsql, out string error, Dictionary<string, object> args = null)
   {
     var list = new List<Stmt>();
     error = null;
@@ -90,6 +91,14 @@ static class Program
         using (st)
         {
           if (st.IsInvalid) continue;  // only comments or whitespace
+          for (int i = 1; i <= raw.sqlite3_bind_parameter_count(st); i++)
+          {
+            string name = raw.sqlite3_bind_parameter_name(st, i).utf8_to_string();
+            if (args == null || !args.TryGetValue(name, out object v)) { error = "Must declare the scalar variable \"" + name + "\"."; return list; }
+            if (v is long l) raw.sqlite3_bind_int64(st, i, l);
+            else if (v is string t) raw.sqlite3_bind_text(st, i, t);
+            else raw.sqlite3_bind_null(st, i);
+          }
           int n = raw.sqlite3_column_count(st), rc;
           var s = new Stmt { Names = new string[n], Decl = new string[n] };
           for (int i = 0; i < n; i++)
@@ -134,8 +143,9 @@ static class Program
   static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };  // Latin1_General_CI_AS
   static readonly DateTime Epoch = new DateTime(1900, 1, 1);
 
-  static void Done(Buf w, int status, int curCmd, long count)
-  { w.Write((byte)0xFD); w.Write((ushort)status); w.Write((ushort)curCmd); w.Write(count); }
+  // token: DONE (0xFD) ends a batch; inside an RPC a statement ends with DONEINPROC (0xFF), the RPC with DONEPROC (0xFE).
+  static void Done(Buf w, int status, int curCmd, long count, byte token = 0xFD)
+  { w.Write(token); w.Write((ushort)status); w.Write((ushort)curCmd); w.Write(count); }
 
   static void Error(Buf w, string msg)
   {
@@ -228,24 +238,78 @@ static class Program
     }
   }
 
-  static byte[] Batch(string text)
+  // A batch, or with args (the values by @name) the statement of an sp_executesql RPC.
+  static byte[] Batch(string text, Dictionary<string, object> args = null)
   {
     var w = new Buf();
+    bool rpc = args != null; byte done = rpc ? (byte)0xFF : (byte)0xFD;
     List<Stmt> res; string err;
-    try { res = Run(text, out err); } catch (Exception e) { res = new(); err = e.Message; }
+    try { res = Run(text, out err, args); } catch (Exception e) { res = new(); err = e.Message; }
     try
     {
       for (int k = 0; k < res.Count; k++)
       {
-        var s = res[k]; int more = k < res.Count - 1 || err != null ? 1 : 0;
-        if (s.Names.Length > 0) { ResultSet(w, s); Done(w, 0x10 | more, 0xC1, s.Rows.Count); }
-        else Done(w, (s.Dml ? 0x10 : 0) | more, s.Dml ? 0xC3 : 0, s.Changes);
+        var s = res[k]; int more = k < res.Count - 1 || err != null || rpc ? 1 : 0;
+        if (s.Names.Length > 0) { ResultSet(w, s); Done(w, 0x10 | more, 0xC1, s.Rows.Count, done); }
+        else Done(w, (s.Dml ? 0x10 : 0) | more, s.Dml ? 0xC3 : 0, s.Changes, done);
       }
     }
     catch (Exception e) { w = new Buf(); err = "result conversion failed: " + e.Message; }
-    if (err != null) { Error(w, err); Done(w, 0x02, 0, 0); }
+    if (err != null) { Error(w, err); Done(w, 0x02, 0, 0, rpc ? (byte)0xFE : (byte)0xFD); }
+    else if (rpc) { w.Write((byte)0x79); w.Write(0); Done(w, 0, 0, 0, 0xFE); }  // RETURNSTATUS 0, DONEPROC
     else if (res.Count == 0) Done(w, 0, 0, 0);
     return w.Bytes();
+  }
+
+  // ---- RPC requests: sp_executesql (ProcID 10, or by name) with the statement, the parameter list, the values ----
+
+  static string UcsString(BinaryReader r, int chars) => Encoding.Unicode.GetString(r.ReadBytes(2 * chars));
+
+  static byte[] Rpc(byte[] d)
+  {
+    try
+    {
+      var r = new BinaryReader(new MemoryStream(d));
+      int skip = r.ReadInt32();  // ALL_HEADERS
+      r.BaseStream.Position = skip >= 4 && skip <= d.Length ? skip : 0;
+      int nameLength = r.ReadUInt16();
+      string proc = nameLength == 0xFFFF ? (r.ReadUInt16() == 10 ? "sp_executesql" : "") : UcsString(r, nameLength);
+      r.ReadUInt16();  // option flags
+      var values = new List<(string Name, object Value)>();
+      while (r.BaseStream.Position < d.Length)
+      {
+        string name = UcsString(r, r.ReadByte());
+        r.ReadByte();  // status flags
+        values.Add((name, Value(r)));
+      }
+      if (!proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || values.Count == 0 || !(values[0].Value is string sql))
+        throw new NotSupportedException("only sp_executesql RPCs are supported by this SQL Server stub");
+      return Batch(sql, values.Skip(2).ToDictionary(v => v.Name, v => v.Value, StringComparer.OrdinalIgnoreCase));
+    }
+    catch (Exception e) when (e is NotSupportedException || e is EndOfStreamException)
+    {
+      var w = new Buf(); Error(w, e.Message); Done(w, 0x02, 0, 0, 0xFE); return w.Bytes();
+    }
+  }
+
+  // One parameter's TYPE_INFO and value: INTN (an int) or NVARCHAR (a string); NULL as null.
+  static object Value(BinaryReader r)
+  {
+    byte type = r.ReadByte();
+    if (type == 0x26)
+    {
+      r.ReadByte();  // max length
+      int n = r.ReadByte();
+      return n == 0 ? null : (object)(n == 1 ? r.ReadByte() : n == 2 ? r.ReadInt16() : n == 4 ? r.ReadInt32() : r.ReadInt64());  // a long
+    }
+    if (type == 0xE7)
+    {
+      int max = r.ReadUInt16(); r.ReadBytes(Collation.Length);
+      if (max == 0xFFFF) throw new NotSupportedException("nvarchar(max) parameters are not supported by this SQL Server stub");
+      int length = r.ReadUInt16();
+      return length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length));
+    }
+    throw new NotSupportedException($"parameter type 0x{type:X2} is not supported by this SQL Server stub");
   }
 
   // ---- TDS packets and the connection loop ----
@@ -342,12 +406,12 @@ static class Program
               if (skip < 4 || skip > data.Length) skip = 0;
               reply = Batch(Encoding.Unicode.GetString(data, skip, (data.Length - skip) & ~1));
               break;
+            case 3: reply = Rpc(data); break;
             case 6: { var w = new Buf(); Done(w, 0x20, 0, 0); reply = w.Bytes(); break; }  // ATTENTION
             default:
               {
                 var w = new Buf();
-                Error(w, type == 3 ? "RPC requests (parameterised commands) are not supported by this SQL Server stub"
-                                   : $"TDS request type {type} is not supported by this SQL Server stub");
+                Error(w, $"TDS request type {type} is not supported by this SQL Server stub");
                 Done(w, 0x02, 0, 0); reply = w.Bytes(); break;
               }
           }

@@ -128,13 +128,14 @@ namespace Downloads.Tests
     {
         private static readonly string ConnectionString = ConfigurationManager.AppSettings["ConnectionString"];
 
-        public static void Execute(string sql)
+        public static void Execute(string sql, params (string Name, object Value)[] parameters)
         {
             try
             {
                 using (var connection = new SqlConnection(ConnectionString))
                 using (var command = new SqlCommand(sql, connection))
                 {
+                    foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
                     connection.Open();
                     command.ExecuteNonQuery();
                 }
@@ -149,17 +150,19 @@ namespace Downloads.Tests
         /// <summary>DownloadDataAccess.Insert's statement, with the status (and, for Success, the URL) given.</summary>
         public static void Insert(int user, string name, int status, string description = "GenetecVideo")
         {
-            var url = status == 3 ? $"'http://127.0.0.1/VideoManager/download.ashx?file={user}/{name}.mp4'" : "NULL";
+            var url = status == 3 ? $"http://127.0.0.1/VideoManager/download.ashx?file={user}/{name}.mp4" : null;
             Execute("INSERT INTO [dbo].[UI_Downloads] ([DownloadID], [Filename], [Description], [CreationTime], [Progress], [StatusID], [UserID], [MimeType], [DownloadUrl], [DownloadDetails]) " +
-                    $"VALUES((select ISNULL(Max([DownloadID]), 0) + 1 from [UI_Downloads]), '{name.Replace("'", "''")}', '{description}', GETDATE(), {(status == 3 ? 100 : 0)}, {status}, {user}, 'video/mp4', {url}, 'arranged')");
+                    "VALUES((select ISNULL(Max([DownloadID]), 0) + 1 from [UI_Downloads]), @name, @description, GETDATE(), @progress, @status, @user, 'video/mp4', @url, 'arranged')",
+                ("@name", name), ("@description", description), ("@progress", status == 3 ? 100 : 0), ("@status", status), ("@user", user), ("@url", url));
         }
 
         public static List<Row> Rows(int user)
         {
             var rows = new List<Row>();
             using (var connection = new SqlConnection(ConnectionString))
-            using (var command = new SqlCommand($"SELECT [Filename], [Description], [Progress], [StatusID], [DownloadUrl], [DownloadDetails] FROM [UI_Downloads] WHERE [UserID] = {user}", connection))
+            using (var command = new SqlCommand("SELECT [Filename], [Description], [Progress], [StatusID], [DownloadUrl], [DownloadDetails] FROM [UI_Downloads] WHERE [UserID] = @user", connection))
             {
+                command.Parameters.AddWithValue("@user", user);
                 connection.Open();
                 using (var reader = command.ExecuteReader())
                     while (reader.Read())
