@@ -48,6 +48,11 @@ namespace GenetecVideoManager
         private CancellationTokenSource reconnectCancelTokenSource;
         private bool engineConnecting = false;
         private Dictionary<Guid, LockManager> LockManagers;
+        /// <summary>
+        /// Guards the session, camera, lock and command maps above: messages, session events,
+        /// lock expirations and auto-stop tasks change them from different threads.
+        /// </summary>
+        private object sessionLock = new object();
         private bool _cfgUseTLS;
         private int _cfgWebSocketTcpPort = 8099;
         private int _cfgGenetecServerReconnectInterval = 300; /* seconds -> 5 minutes*/
@@ -337,13 +342,13 @@ namespace GenetecVideoManager
                 reconnectCancelTokenSource.Dispose();
             }
             reconnectCancelTokenSource = new CancellationTokenSource();
+            var reconnectCancelToken = reconnectCancelTokenSource.Token;
+            engineConnecting = true;
             Task.Factory.StartNew(() =>
             {
-                engineConnecting = true;
-
                 while (true)
                 {
-                    if (reconnectCancelTokenSource.Token.IsCancellationRequested)
+                    if (reconnectCancelToken.IsCancellationRequested)
                     {
                         engineConnecting = false;
                         return;
@@ -361,7 +366,7 @@ namespace GenetecVideoManager
                         Logger.Instance.Warning("Server logon failed", null, ex);
                     }
 
-                    Thread.Sleep(_cfgGenetecServerReconnectInterval * 1000);
+                    reconnectCancelToken.WaitHandle.WaitOne(_cfgGenetecServerReconnectInterval * 1000);
                 }
             });
         }
@@ -391,7 +396,7 @@ namespace GenetecVideoManager
             {
                 ServerLogOn();
             }
-            else if (e.Status != ConnectionStateCode.Connected && reconnectCancelTokenSource != null)
+            else if (e.Status == ConnectionStateCode.Connected && reconnectCancelTokenSource != null)
             {
                 reconnectCancelTokenSource.Cancel();
             }
@@ -401,9 +406,12 @@ namespace GenetecVideoManager
         {
             Logger.Instance.Warning("Logged off from server");
 
-            foreach (var session in WebSocketSessionList)
+            lock (sessionLock)
             {
-                WebSocketSendMessage(session, PlayerMessageType.Error, ErrorType.ConnectionInterrupted.ToString());
+                foreach (var session in WebSocketSessionList)
+                {
+                    WebSocketSendMessage(session, PlayerMessageType.Error, ErrorType.ConnectionInterrupted.ToString());
+                }
             }
 
             /* Try to logon again*/
@@ -447,7 +455,7 @@ namespace GenetecVideoManager
                 try
                 {
 
-                    _cfgWebSocketTcpPort = Convert.ToInt32(ConfigurationManager.AppSettings["WebSocketServerPort"]);
+                    _cfgWebSocketTcpPort = int.Parse(ConfigurationManager.AppSettings["WebSocketServerPort"]);
                 }
                 catch (Exception ex)
                 {
@@ -456,7 +464,7 @@ namespace GenetecVideoManager
 
                 try
                 {
-                    maxConnections = Convert.ToInt32(ConfigurationManager.AppSettings["WebSocketServerMaxConnections"]);
+                    maxConnections = int.Parse(ConfigurationManager.AppSettings["WebSocketServerMaxConnections"]);
                 }
                 catch (Exception ex)
                 {
@@ -484,7 +492,7 @@ namespace GenetecVideoManager
                             Port = _cfgWebSocketTcpPort,
                             Mode = SocketMode.Tcp,
                             MaxConnectionNumber = maxConnections,
-                            Security = "Tls", //System.Security.Authentication.SslProtocols enum
+                            Security = "Tls12", //System.Security.Authentication.SslProtocols enum
                             Certificate = new CertificateConfig
                             {
                                 FilePath = certificateFilePath,
@@ -510,6 +518,10 @@ namespace GenetecVideoManager
 
         private void StartWebSocketServer()
         {
+            if (Bootstrap != null)
+            {
+                return;
+            }
             Bootstrap = new DefaultBootstrap(new RootConfig { DisablePerformanceDataCollector = true }, new IWorkItem[] { WebSocketServer });
             Bootstrap.Start();
             Logger.Instance.Info($"Web socket server started listening to port: {_cfgWebSocketTcpPort}{(_cfgUseTLS ? " - TLS enabled" : "")}");
@@ -697,7 +709,7 @@ namespace GenetecVideoManager
             }
 
             var user = command.UserID;
-            var fileName = command?.StringParameters[0]?.Value ?? string.Empty;
+            var fileName = command?.StringParameters?.ElementAtOrDefault(0)?.Value ?? string.Empty;
 
             //fileName validation
             if (string.IsNullOrWhiteSpace(fileName))
@@ -712,8 +724,8 @@ namespace GenetecVideoManager
 
             if (command.Type == CommandType.Download)
             {
-                var start = command?.StringParameters[1]?.Value ?? string.Empty;
-                var end = command?.StringParameters[2]?.Value ?? string.Empty;
+                var start = command?.StringParameters?.ElementAtOrDefault(1)?.Value ?? string.Empty;
+                var end = command?.StringParameters?.ElementAtOrDefault(2)?.Value ?? string.Empty;
 
                 //date validation
                 if (string.IsNullOrWhiteSpace(start) || string.IsNullOrWhiteSpace(end))
@@ -919,31 +931,34 @@ namespace GenetecVideoManager
         /// </summary>
         private bool CheckForLock(WebSocketSession session, PlayerCommand command, Guid cameraId)
         {
-            if (!LockManagers.ContainsKey(cameraId))
+            lock (sessionLock)
             {
-                var newLockManager = new LockManager(cameraId);
-                newLockManager.SetExpirationHandler(OnExpirationDatetimeReached);
-                LockManagers.Add(cameraId, newLockManager);
-            }
+                if (!LockManagers.ContainsKey(cameraId))
+                {
+                    var newLockManager = new LockManager(cameraId);
+                    newLockManager.SetExpirationHandler(OnExpirationDatetimeReached);
+                    LockManagers.Add(cameraId, newLockManager);
+                }
 
-            var lockManager = LockManagers[cameraId];
-            if (lockManager.ManualLock && lockManager.SessionID == session.SessionID)
-            {
-                return true;
-            }
+                var lockManager = LockManagers[cameraId];
+                if (lockManager.ManualLock && lockManager.SessionID == session.SessionID)
+                {
+                    return true;
+                }
 
-            if (!lockManager.IsStillInLock() || lockManager.SessionID == session.SessionID)
-            {
-                GetTemporaryLock(cameraId, session, command, lockManager);
-                return true;
-            }
+                if (!lockManager.IsStillInLock() || lockManager.SessionID == session.SessionID)
+                {
+                    GetTemporaryLock(cameraId, session, command, lockManager);
+                    return true;
+                }
 
-            Logger.Instance.Info($"{nameof(CheckForLock)} - Command {command.Type} refused to SessionID {session.SessionID} - CameraId {cameraId} is locked by SessionID {lockManager.SessionID}");
-            dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
-            lockStatusMsg.LockStatus = "LOCKED";
-            lockStatusMsg.LockedBy = lockManager.UserFirstName + " " + lockManager.UserLastName;
-            WebSocketSendMessage(session, PlayerMessageType.LockStatus, lockStatusMsg);
-            return false;
+                Logger.Instance.Info($"{nameof(CheckForLock)} - Command {command.Type} refused to SessionID {session.SessionID} - CameraId {cameraId} is locked by SessionID {lockManager.SessionID}");
+                dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
+                lockStatusMsg.LockStatus = "LOCKED";
+                lockStatusMsg.LockedBy = lockManager.UserFirstName + " " + lockManager.UserLastName;
+                WebSocketSendMessage(session, PlayerMessageType.LockStatus, lockStatusMsg);
+                return false;
+            }
         }
 
         private void GetTemporaryLock(Guid cameraId, WebSocketSession session, PlayerCommand command, LockManager lockManager)
@@ -955,39 +970,45 @@ namespace GenetecVideoManager
 
         private void SendLockStatus(LockManager lockManager, WebSocketSession session, string notOwnerLockStatus, string ownerLockStatus)
         {
-            if (CameraSockets.ContainsKey(lockManager.CameraId))
+            lock (sessionLock)
             {
-                CameraSockets[lockManager.CameraId].ForEach((socketSession) =>
+                if (CameraSockets.ContainsKey(lockManager.CameraId))
                 {
-                    if (socketSession.SessionID != session.SessionID && !String.IsNullOrEmpty(notOwnerLockStatus))
+                    CameraSockets[lockManager.CameraId].ForEach((socketSession) =>
                     {
-                        dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
-                        lockStatusMsg.LockStatus = notOwnerLockStatus;
-                        lockStatusMsg.LockedBy = lockManager.UserFirstName + " " + lockManager.UserLastName;
-                        WebSocketSendMessage(socketSession, PlayerMessageType.LockStatus, lockStatusMsg);
-                    }
-                    else if (!string.IsNullOrEmpty(ownerLockStatus))
-                    {
-                        dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
-                        lockStatusMsg.LockStatus = ownerLockStatus;
-                        lockStatusMsg.LockedBy = lockManager.UserFirstName + " " + lockManager.UserLastName;
-                        WebSocketSendMessage(socketSession, PlayerMessageType.LockStatus, lockStatusMsg);
-                    }
-                });
+                        if (socketSession.SessionID != session.SessionID && !String.IsNullOrEmpty(notOwnerLockStatus))
+                        {
+                            dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
+                            lockStatusMsg.LockStatus = notOwnerLockStatus;
+                            lockStatusMsg.LockedBy = lockManager.UserFirstName + " " + lockManager.UserLastName;
+                            WebSocketSendMessage(socketSession, PlayerMessageType.LockStatus, lockStatusMsg);
+                        }
+                        else if (!string.IsNullOrEmpty(ownerLockStatus))
+                        {
+                            dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
+                            lockStatusMsg.LockStatus = ownerLockStatus;
+                            lockStatusMsg.LockedBy = lockManager.UserFirstName + " " + lockManager.UserLastName;
+                            WebSocketSendMessage(socketSession, PlayerMessageType.LockStatus, lockStatusMsg);
+                        }
+                    });
+                }
             }
         }
 
         private void OnExpirationDatetimeReached(object sender, EventArgs e)
         {
             LockManager lockManager = sender as LockManager;
-            if (CameraSockets.ContainsKey(lockManager.CameraId))
+            lock (sessionLock)
             {
-                CameraSockets[lockManager.CameraId].ForEach((socketSession) =>
+                if (CameraSockets.ContainsKey(lockManager.CameraId))
                 {
-                    dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
-                    lockStatusMsg.LockStatus = "UNLOCKED";
-                    WebSocketSendMessage(socketSession, PlayerMessageType.LockStatus, lockStatusMsg);
-                });
+                    CameraSockets[lockManager.CameraId].ForEach((socketSession) =>
+                    {
+                        dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
+                        lockStatusMsg.LockStatus = "UNLOCKED";
+                        WebSocketSendMessage(socketSession, PlayerMessageType.LockStatus, lockStatusMsg);
+                    });
+                }
             }
         }
 
@@ -1011,28 +1032,32 @@ namespace GenetecVideoManager
             {
                 Logger.Instance.Warning("Camera \"" + req.CameraId + "\" not configured");
                 WebSocketSendMessage(session, PlayerMessageType.Error, ErrorType.CameraNotConfigured.ToString());
+                return;
             }
 
-            if (!CameraSockets.ContainsKey(cameraId))
+            lock (sessionLock)
             {
-                CameraSockets.Add(cameraId, new List<WebSocketSession>());
-            }
+                if (!CameraSockets.ContainsKey(cameraId))
+                {
+                    CameraSockets.Add(cameraId, new List<WebSocketSession>());
+                }
 
-            if (CameraSockets[cameraId].Find((x) => { return x.SessionID == session.SessionID; }) == null)
-            {
-                CameraSockets[cameraId].Add(session);
-            }
+                if (CameraSockets[cameraId].Find((x) => { return x.SessionID == session.SessionID; }) == null)
+                {
+                    CameraSockets[cameraId].Add(session);
+                }
 
-            if (!WebSocketSessionCamera.ContainsKey(session.SessionID))
-            {
-                WebSocketSessionCamera.Add(session.SessionID, cameraId);
-            }
-            else
-            {
-                Guid currCameraId = WebSocketSessionCamera[session.SessionID];
-                RemoveSocketFromCamera(currCameraId, session.SessionID);
+                if (!WebSocketSessionCamera.ContainsKey(session.SessionID))
+                {
+                    WebSocketSessionCamera.Add(session.SessionID, cameraId);
+                }
+                else if (WebSocketSessionCamera[session.SessionID] != cameraId)
+                {
+                    Guid currCameraId = WebSocketSessionCamera[session.SessionID];
+                    RemoveSocketFromCamera(currCameraId, session.SessionID);
 
-                WebSocketSessionCamera[session.SessionID] = cameraId;
+                    WebSocketSessionCamera[session.SessionID] = cameraId;
+                }
             }
         }
 
@@ -1056,41 +1081,45 @@ namespace GenetecVideoManager
             {
                 Logger.Instance.Warning("Camera \"" + req.CameraId + "\" not configured");
                 WebSocketSendMessage(session, PlayerMessageType.Error, ErrorType.CameraNotConfigured.ToString());
+                return;
             }
 
-            if (!CameraSockets.ContainsKey(cameraId))
+            lock (sessionLock)
             {
-                CameraSockets.Add(cameraId, new List<WebSocketSession>());
-            }
-
-            if (CameraSockets[cameraId].Find((x) => { return x.SessionID == session.SessionID; }) == null)
-            {
-                CameraSockets[cameraId].Add(session);
-            }
-
-            if (!WebSocketSessionCamera.ContainsKey(session.SessionID))
-            {
-                WebSocketSessionCamera.Add(session.SessionID, cameraId);
-                if (LockManagers.ContainsKey(cameraId) && LockManagers[cameraId].IsStillInLock())
+                if (!CameraSockets.ContainsKey(cameraId))
                 {
-                    dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
-                    lockStatusMsg.LockStatus = "LOCKED";
-                    lockStatusMsg.LockedBy = LockManagers[cameraId].UserFirstName + " " + LockManagers[cameraId].UserLastName;
-                    WebSocketSendMessage(session, PlayerMessageType.LockStatus, lockStatusMsg);
+                    CameraSockets.Add(cameraId, new List<WebSocketSession>());
                 }
-                else
-                {
-                    dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
-                    lockStatusMsg.LockStatus = "UNLOCKED";
-                    WebSocketSendMessage(session, PlayerMessageType.LockStatus, lockStatusMsg);
-                }
-            }
-            else
-            {
-                Guid currCameraId = WebSocketSessionCamera[session.SessionID];
-                RemoveSocketFromCamera(currCameraId, session.SessionID);
 
-                WebSocketSessionCamera[session.SessionID] = cameraId;
+                if (CameraSockets[cameraId].Find((x) => { return x.SessionID == session.SessionID; }) == null)
+                {
+                    CameraSockets[cameraId].Add(session);
+                }
+
+                if (!WebSocketSessionCamera.ContainsKey(session.SessionID))
+                {
+                    WebSocketSessionCamera.Add(session.SessionID, cameraId);
+                    if (LockManagers.ContainsKey(cameraId) && LockManagers[cameraId].IsStillInLock())
+                    {
+                        dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
+                        lockStatusMsg.LockStatus = "LOCKED";
+                        lockStatusMsg.LockedBy = LockManagers[cameraId].UserFirstName + " " + LockManagers[cameraId].UserLastName;
+                        WebSocketSendMessage(session, PlayerMessageType.LockStatus, lockStatusMsg);
+                    }
+                    else
+                    {
+                        dynamic lockStatusMsg = new System.Dynamic.ExpandoObject();
+                        lockStatusMsg.LockStatus = "UNLOCKED";
+                        WebSocketSendMessage(session, PlayerMessageType.LockStatus, lockStatusMsg);
+                    }
+                }
+                else if (WebSocketSessionCamera[session.SessionID] != cameraId)
+                {
+                    Guid currCameraId = WebSocketSessionCamera[session.SessionID];
+                    RemoveSocketFromCamera(currCameraId, session.SessionID);
+
+                    WebSocketSessionCamera[session.SessionID] = cameraId;
+                }
             }
         }
 
@@ -1124,15 +1153,19 @@ namespace GenetecVideoManager
         {
             try
             {
-                if (CameraCommandLock.ContainsKey(camera.Guid) && CameraCommandLock[camera.Guid] != session.SessionID)
+                PlayerCommand currCommand;
+                lock (sessionLock)
                 {
-                    return;
+                    if (CameraCommandLock.ContainsKey(camera.Guid) && CameraCommandLock[camera.Guid] != session.SessionID)
+                    {
+                        return;
+                    }
+
+                    AddCameraCommandLock(camera.Guid, session);
+                    currCommand = LastCameraCommand.ContainsKey(camera.Guid) ? LastCameraCommand[camera.Guid] : null;
                 }
 
-                AddCameraCommandLock(camera.Guid, session);
-
                 var ptzCoordsProvider = ptzManager?.GetPtzCoordsProvider(camera.Guid);
-                var currCommand = LastCameraCommand.ContainsKey(camera.Guid) ? LastCameraCommand[camera.Guid] : null;
                 switch (command.Type)
                 {
                     case CommandType.WiperStart:
@@ -1340,13 +1373,16 @@ namespace GenetecVideoManager
 
                 }
 
-                if (!LastCameraCommand.ContainsKey(camera.Guid))
+                lock (sessionLock)
                 {
-                    LastCameraCommand.Add(camera.Guid, command);
-                }
-                else
-                {
-                    LastCameraCommand[camera.Guid] = command;
+                    if (!LastCameraCommand.ContainsKey(camera.Guid))
+                    {
+                        LastCameraCommand.Add(camera.Guid, command);
+                    }
+                    else
+                    {
+                        LastCameraCommand[camera.Guid] = command;
+                    }
                 }
             }
             catch (Exception ex)
@@ -1358,121 +1394,150 @@ namespace GenetecVideoManager
 
         private void AddCameraCommandLock(Guid cameraGuid, WebSocketSession session)
         {
-            if (CameraCommandLock.ContainsKey(cameraGuid))
+            lock (sessionLock)
             {
-                return;
-            }
+                if (CameraCommandLock.ContainsKey(cameraGuid))
+                {
+                    return;
+                }
 
-            CameraCommandLock.Add(cameraGuid, session.SessionID);
+                CameraCommandLock.Add(cameraGuid, session.SessionID);
+            }
         }
 
         private void RemoveCameraCommandLock(Guid cameraGuid)
         {
-            if (CameraCommandLock.ContainsKey(cameraGuid))
+            lock (sessionLock)
             {
-                CameraCommandLock.Remove(cameraGuid);
+                if (CameraCommandLock.ContainsKey(cameraGuid))
+                {
+                    CameraCommandLock.Remove(cameraGuid);
+                }
             }
         }
 
         private void RefreshLastCameraCommandTime(Guid cameraGuid)
         {
-            if (!LastCameraCommandTime.ContainsKey(cameraGuid))
+            lock (sessionLock)
             {
-                LastCameraCommandTime.Add(cameraGuid, DateTime.UtcNow);
-            }
-            else
-            {
-                LastCameraCommandTime[cameraGuid] = DateTime.UtcNow;
+                if (!LastCameraCommandTime.ContainsKey(cameraGuid))
+                {
+                    LastCameraCommandTime.Add(cameraGuid, DateTime.UtcNow);
+                }
+                else
+                {
+                    LastCameraCommandTime[cameraGuid] = DateTime.UtcNow;
+                }
             }
         }
 
         private void StartAutoStopCommandTask(Camera camera, CommandType startCommandType)
         {
-            if (!LastCameraCommandTime.ContainsKey(camera.Guid))
+            lock (sessionLock)
             {
-                Logger.Instance.Debug("StartAutoStopCommandTask");
-                RefreshLastCameraCommandTime(camera.Guid);
-
-                var stopCommandType = startCommandType == CommandType.StartZoom ? CommandType.StopZoom : CommandType.StopPanTilt;
-                Task.Factory.StartNew(() =>
+                if (!LastCameraCommandTime.ContainsKey(camera.Guid))
                 {
-                    NameValueCollection appSettings = ConfigurationManager.AppSettings;
-                    DateTime now;
-                    TimeSpan diff;
-                    do
+                    Logger.Instance.Debug("StartAutoStopCommandTask");
+                    RefreshLastCameraCommandTime(camera.Guid);
+
+                    var stopCommandType = startCommandType == CommandType.StartZoom ? CommandType.StopZoom : CommandType.StopPanTilt;
+                    Task.Factory.StartNew(() =>
                     {
-                        Thread.Sleep(Convert.ToInt32(double.Parse(appSettings["AutoPanTiltStopInterval"]) * 1000));
-
-                        if (!LastCameraCommandTime.ContainsKey(camera.Guid))
+                        NameValueCollection appSettings = ConfigurationManager.AppSettings;
+                        DateTime now;
+                        TimeSpan diff;
+                        do
                         {
-                            return;
-                        }
+                            Thread.Sleep(Convert.ToInt32(double.Parse(appSettings["AutoPanTiltStopInterval"]) * 1000));
 
-                        now = DateTime.UtcNow;
-                        diff = now.Subtract(LastCameraCommandTime[camera.Guid]);
-                    } while (diff.TotalSeconds <= Convert.ToDouble(appSettings["AutoPanTiltStopInterval"]));
+                            lock (sessionLock)
+                            {
+                                if (!LastCameraCommandTime.ContainsKey(camera.Guid))
+                                {
+                                    return;
+                                }
 
-                    LastCameraCommandTime.Remove(camera.Guid);
-                    try
-                    {
-                        var ptzCoordsProvider = ptzManager?.GetPtzCoordsProvider(camera.Guid);
-                        if (ptzCoordsProvider == null)
-                        {
-                            ptzCoordsProvider = new PtzCoordsProvider(_sdkEngine, camera.Guid);
-                        }
+                                now = DateTime.UtcNow;
+                                diff = now.Subtract(LastCameraCommandTime[camera.Guid]);
+                            }
+                        } while (diff.TotalSeconds <= Convert.ToDouble(appSettings["AutoPanTiltStopInterval"]));
 
-                        if (stopCommandType == CommandType.StopZoom)
+                        lock (sessionLock)
                         {
-                            ptzCoordsProvider?.StopZoom();
+                            LastCameraCommandTime.Remove(camera.Guid);
                         }
-                        else
+                        try
                         {
-                            ptzCoordsProvider?.StopPanTilt();
+                            var ptzCoordsProvider = ptzManager?.GetPtzCoordsProvider(camera.Guid);
+                            if (ptzCoordsProvider == null)
+                            {
+                                ptzCoordsProvider = new PtzCoordsProvider(_sdkEngine, camera.Guid);
+                            }
+
+                            if (stopCommandType == CommandType.StopZoom)
+                            {
+                                ptzCoordsProvider?.StopZoom();
+                            }
+                            else
+                            {
+                                ptzCoordsProvider?.StopPanTilt();
+                            }
                         }
-                    }
-                    catch { }
-                    finally
-                    {
-                        RemoveCameraCommandLock(camera.Guid);
-                    }
-                });
-            }
-            else
-            {
-                RefreshLastCameraCommandTime(camera.Guid);
+                        catch { }
+                        finally
+                        {
+                            RemoveCameraCommandLock(camera.Guid);
+                            // The camera has stopped, so the same start command moves it again.
+                            lock (sessionLock)
+                            {
+                                LastCameraCommand.Remove(camera.Guid);
+                            }
+                        }
+                    });
+                }
+                else
+                {
+                    RefreshLastCameraCommandTime(camera.Guid);
+                }
             }
         }
 
         private void WebSocketSessionConnected(WebSocketSession session)
         {
             Logger.Instance.Info("Web socket session open: sessionId={0}", null, null, session.SessionID);
-            WebSocketSessionList.Add(session);
+            lock (sessionLock)
+            {
+                WebSocketSessionList.Add(session);
+            }
         }
 
         private void WebSocketSessionSessionClosed(WebSocketSession session, CloseReason reason)
         {
             Logger.Instance.Info("Web socket session closed: sessionId={0}, reason={1}", null, null, session.SessionID, reason.ToString());
-            if (WebSocketSessionCamera.ContainsKey(session.SessionID))
+            lock (sessionLock)
             {
-                Guid cameraGuid = WebSocketSessionCamera[session.SessionID];
-                RemoveSocketFromCamera(cameraGuid, session.SessionID);
-
-                WebSocketSessionCamera.Remove(session.SessionID);
-            }
-
-            int wsIndex = WebSocketSessionList.FindIndex(s => s.SessionID == session.SessionID);
-            if (wsIndex >= 0)
-            {
-                WebSocketSessionList.RemoveAt(wsIndex);
-            }
-
-            foreach (LockManager lockManager in LockManagers.Values)
-            {
-                if (lockManager.SessionID == session.SessionID)
+                if (WebSocketSessionCamera.ContainsKey(session.SessionID))
                 {
-                    lockManager.ReleaseLock();
-                    Logger.Instance.Info($"Lock owned by SessionID {session.SessionID} - CameraId {lockManager.CameraId} has been released");
-                    SendLockStatus(lockManager, session, "UNLOCKED", null);
+                    Guid cameraGuid = WebSocketSessionCamera[session.SessionID];
+                    RemoveSocketFromCamera(cameraGuid, session.SessionID);
+
+                    WebSocketSessionCamera.Remove(session.SessionID);
+                }
+
+                int wsIndex = WebSocketSessionList.FindIndex(s => s.SessionID == session.SessionID);
+                if (wsIndex >= 0)
+                {
+                    WebSocketSessionList.RemoveAt(wsIndex);
+                }
+
+                foreach (LockManager lockManager in LockManagers.Values)
+                {
+                    if (lockManager.SessionID == session.SessionID)
+                    {
+                        lockManager.ReleaseLock();
+                        Logger.Instance.Info($"Lock owned by SessionID {session.SessionID} - CameraId {lockManager.CameraId} has been released");
+                        SendLockStatus(lockManager, session, "UNLOCKED", null);
+                    }
                 }
             }
 
@@ -1482,17 +1547,20 @@ namespace GenetecVideoManager
 
         private void RemoveSocketFromCamera(Guid cameraGuid, String sessionId)
         {
-            if (CameraSockets.ContainsKey(cameraGuid))
+            lock (sessionLock)
             {
-                int csIndex = CameraSockets[cameraGuid].FindIndex(x => x.SessionID == sessionId);
-                if (csIndex >= 0)
+                if (CameraSockets.ContainsKey(cameraGuid))
                 {
-                    CameraSockets[cameraGuid].RemoveAt(csIndex);
+                    int csIndex = CameraSockets[cameraGuid].FindIndex(x => x.SessionID == sessionId);
+                    if (csIndex >= 0)
+                    {
+                        CameraSockets[cameraGuid].RemoveAt(csIndex);
 
-                    if (CameraCommandLock.ContainsKey(cameraGuid) && CameraCommandLock[cameraGuid] == sessionId)
-                        RemoveCameraCommandLock(cameraGuid);
+                        if (CameraCommandLock.ContainsKey(cameraGuid) && CameraCommandLock[cameraGuid] == sessionId)
+                            RemoveCameraCommandLock(cameraGuid);
+                    }
+
                 }
-
             }
         }
         #endregion
@@ -1670,6 +1738,7 @@ namespace GenetecVideoManager
                     var res = AddBookmark(session, command, camera, true);
                     if (!res.Item1)
                     {
+                        AddBookmark(session, oldBookmarkInfo, camera, true);
                         WebSocketSendMessage(session, PlayerMessageType.UpdateBookmark, new List<object> { false, "nodata", string.Empty });
                         return;
                     }

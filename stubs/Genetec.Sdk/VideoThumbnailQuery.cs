@@ -22,7 +22,8 @@ public class VideoThumbnailQuery : ReportQuery
   }
 
     // Rows of (Camera Guid, Timestamp, Thumbnail JPEG): count per range, spread from start to end
-  // (a single one at the end). Offline or unknown cameras give no rows.
+  // (a single one at the end). Offline or unknown cameras, and a range that ends before the
+  // camera's ArchiveStart (no recorded video), give no rows.
   public QueryCompletedEventArgs Query(int timeoutMs)
   {
     var table = new DataTable("VideoThumbnail");
@@ -35,7 +36,7 @@ public class VideoThumbnailQuery : ReportQuery
     foreach (var r in ranges)
     {
       var camera = data.FindCamera(r.camera);
-      if (camera == null || !camera.IsOnline) continue;
+      if (camera == null || !camera.IsOnline || r.end < camera.ArchiveStart) continue;
       var span = r.end - r.start;
       for (int i = 0; i < r.count; i++)
       {

@@ -57,7 +57,7 @@ namespace SuperSocket.SocketBase.Config
         public SocketMode Mode { get; set; } = SocketMode.Tcp;
         /// <summary>Connections past this number are closed at once; 0 or less means no limit.</summary>
         public int MaxConnectionNumber { get; set; } = 100;
-        /// <summary>"None" (or empty) for plain connections, "Tls" (or "Ssl") for TLS with <see cref="Certificate"/>.</summary>
+        /// <summary>"None" (or empty) for plain connections, else the SslProtocols name(s) allowed ("Tls12", "Tls11, Tls12") for TLS with <see cref="Certificate"/>.</summary>
         public string Security { get; set; }
         public CertificateConfig Certificate { get; set; }
     }

@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using SuperSocket.SocketBase;
@@ -59,7 +60,7 @@ namespace SuperWebSocket
                         ? IPAddress.Any
                         : IPAddress.Parse(this.config.Ip);
                     var security = this.config.Security ?? string.Empty;
-                    bool secure = security.Equals("Tls", StringComparison.OrdinalIgnoreCase) || security.Equals("Ssl", StringComparison.OrdinalIgnoreCase);
+                    bool secure = security.Length > 0 && !security.Equals("None", StringComparison.OrdinalIgnoreCase);
 
                     var server = new WsServer(address, this.config.Port, secure);
                     // SuperWebSocket closes no idle session unless its config asks (ClearIdleSession), and this one has no
@@ -73,6 +74,7 @@ namespace SuperWebSocket
                             ? certificate.FilePath
                             : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, certificate.FilePath);
                         server.SslConfiguration.ServerCertificate = new X509Certificate2(path, certificate.Password);
+                        server.SslConfiguration.EnabledSslProtocols = (SslProtocols)Enum.Parse(typeof(SslProtocols), security, true);
                     }
 
                     server.AddWebSocketService<Behavior>("/", b => b.Attach(this, server));

@@ -90,6 +90,8 @@ namespace Downloads.Tests
                 Assert.Equal(PlayerMessageType.DownloadError, player.Answer().Type);
                 player.Download(0, "nouser", Recent, TimeSpan.FromMinutes(1));
                 Assert.Equal(PlayerMessageType.DownloadError, player.Answer().Type);
+                player.Send("Download", user, "nodates");
+                Assert.Equal("Invalid date parameters", (string)player.Answer().Data);
             }
             Assert.Empty(Db.Rows(user));
             Assert.Empty(Db.Rows(0));

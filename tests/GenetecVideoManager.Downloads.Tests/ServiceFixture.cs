@@ -212,7 +212,7 @@ namespace Downloads.Tests
 
         public void Cancel(int user, string name) => Send("CancelDownload", user, name);
 
-        private void Send(string type, int user, params string[] values)
+        public void Send(string type, int user, params string[] values)
         {
             var keys = new[] { "FileName", "Start", "End" };
             socket.Send(JsonConvert.SerializeObject(new

@@ -68,7 +68,7 @@ namespace GenetecVideoManager.Tests
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, Convert.FromBase64String((string)frame["Data"]).Take(2));
                 Assert.InRange(FrameTime(frame), DateTime.UtcNow.AddSeconds(-10), DateTime.UtcNow);
                 Assert.Equal(new[] { "1 Entrance", "2 Parking", "3 Loading bay" }, ptz.WaitFor("PresetList").Data.Select(x => x["Id"] + " " + x["Name"]));
-                Assert.Equal(new[] { "0 Tour number 0", "1 Tour number 1" }, ptz.WaitFor("PresetTourList").Data.Select(x => x["Id"] + " " + x["Name"]));
+                Assert.Equal(new[] { "1 Tour number 1", "2 Tour number 2" }, ptz.WaitFor("PresetTourList").Data.Select(x => x["Id"] + " " + x["Name"]));
 
                 other.Send(new { CameraId = Lobby, UserID = 7 });
                 other.WaitFor("Video");
@@ -163,11 +163,14 @@ namespace GenetecVideoManager.Tests
                 var moved = Ptz("StartPanTilt", "Tilt -5 0", P("HorizontalSpeed", -5), P("VerticalSpeed", 0));
                 var stopped = f.WaitJournal("PTZ " + Gate + " TiltStop 0 0", f.JournalMark());
                 Assert.True((JournalTime(stopped) - JournalTime(moved)).TotalSeconds >= 1, "pan/tilt stops after AutoPanTiltStopInterval");
+                Ptz("StartPanTilt", "Tilt -5 0", P("HorizontalSpeed", -5), P("VerticalSpeed", 0)); // the same move once stopped
+                f.WaitJournal("PTZ " + Gate + " TiltStop 0 0", f.JournalMark());
 
                 Ptz("StartZoom", "Zoom 0 3", P("ZoomIn", 3));
                 moved = Ptz("StartZoom", "Zoom 1 3", P("ZoomOut", 3));
                 stopped = f.WaitJournal("PTZ " + Gate + " ZoomStop 0 0", f.JournalMark());
                 Assert.True((JournalTime(stopped) - JournalTime(moved)).TotalSeconds >= 1, "zoom stops after AutoPanTiltStopInterval");
+                Ptz("StartZoom", "Zoom 1 3", P("ZoomOut", 3));
 
                 Ptz("StopPanTilt", "TiltStop 0 0");
                 Ptz("StopZoom", "ZoomStop 0 0");
@@ -213,6 +216,10 @@ namespace GenetecVideoManager.Tests
         {
             using (var watcher = Watching(f, Gate))
             {
+                // Asking again for the camera it watches keeps the watcher on it.
+                var again = watcher.Mark;
+                watcher.Send(new { CameraId = Gate, UserID = 7 });
+                watcher.WaitFor("PresetList", mark: again);
                 var owner = Watching(f, Gate);
                 var (o, w) = (owner.Mark, watcher.Mark);
                 owner.Send(Command(Gate, "FocusAuto"));
@@ -323,6 +330,14 @@ namespace GenetecVideoManager.Tests
                 f.WaitJournal($"BOOKMARK_DELETE {Lobby} {Utc(at)}", journal);
                 f.WaitJournal($"BOOKMARK_ADD {Lobby} {Utc(at.AddSeconds(30))} {renamed}", journal);
 
+                // No video before the archive starts: the update fails and the bookmark is put back.
+                journal = f.JournalMark();
+                mark = p.Mark;
+                p.Send(Bookmark("Update", name, "2019-06-01 10:00:00", new { BookmarkName = renamed, BookmarkDate = Local(at.AddSeconds(30)) }));
+                Assert.False((bool)p.WaitFor("UpdateBookmark", mark: mark).Data[0]);
+                var deleted = f.WaitJournal($"BOOKMARK_DELETE {Lobby} {Utc(at.AddSeconds(30))}", journal);
+                Assert.Contains(f.Journal(journal).SkipWhile(l => l != deleted), l => l.EndsWith($"BOOKMARK_ADD {Lobby} {Utc(at.AddSeconds(30))} {renamed}"));
+
                 journal = f.JournalMark();
                 mark = p.Mark;
                 p.Send(Bookmark("Delete", renamed, Local(at.AddSeconds(30))));
@@ -390,6 +405,14 @@ namespace GenetecVideoManager.Tests
 
                 Eventually(() => f.LogCount(m => m == "admin has logged on to SC-TEST") > logons, "the logon", 15000);
                 watcher.WaitFor("Video", mark: watcher.Mark);
+
+                // A drop within GenetecServerReconnectInterval of the logon is retried as well.
+                logons = f.LogCount(m => m == "admin has logged on to SC-TEST");
+                logs = f.Logs().Count;
+                f.SetServerRunning(false);
+                f.WaitLog(m => m == "Logged off from server", logs);
+                f.SetServerRunning(true);
+                Eventually(() => f.LogCount(m => m == "admin has logged on to SC-TEST") > logons, "the logon after a quick drop", 15000);
             }
         }
     }

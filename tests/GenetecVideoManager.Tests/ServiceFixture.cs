@@ -76,11 +76,11 @@ namespace GenetecVideoManager.Tests
                     Guid = Gate, Name = "Gate", IsPtz = true, IsOnline = true, ArchiveStart = "2020-01-01T00:00:00Z",
                     Ptz = new
                     {
-                        NumberOfPresets = 3, PresetBase = 1, NumberOfPresetTours = 2, PresetTourBase = 0,
+                        NumberOfPresets = 3, PresetBase = 1, NumberOfPresetTours = 2, PresetTourBase = 1,
                         PresetNames = new Dictionary<string, string> { ["1"] = "Entrance", ["2"] = "Parking", ["3"] = "Loading bay" },
                     },
                 },
-                new { Guid = Lobby, Name = "Lobby", IsPtz = false, IsOnline = true },
+                new { Guid = Lobby, Name = "Lobby", IsPtz = false, IsOnline = true, ArchiveStart = "2020-01-01T00:00:00Z" },
             },
         });
 

@@ -26,7 +26,8 @@ namespace GenetecVideoManager.Managers
         public System.Collections.Generic.List<string> SessionIDs { get; private set; } = new List<string>();
         public Camera camera { get; set; }
         /// <summary>
-        /// Guards only SessionIDs. The camera and manager fields are set outside this lock.
+        /// Guards SessionIDs and the creation of the PTZ manager. The camera field is set outside
+        /// this lock.
         /// </summary>
         object sessionLock = new object();
 
@@ -401,12 +402,12 @@ namespace GenetecVideoManager.Managers
             List<IdName> presets = new List<IdName>();
             try
             {
-                int maxCount = GetCamera()?.PtzCapabilities?.NumberOfPresets ?? 0;
+                int maxCount = (GetCamera()?.PtzCapabilities?.PresetBase ?? 1) + (GetCamera()?.PtzCapabilities?.NumberOfPresets ?? 0);
 
-                // Preset ids run from PresetBase up to and including NumberOfPresets. For example,
-                // a base of 1 with 8 presets gives ids 1 to 8. A missing camera or capability set
-                // gives a count of 0, so the list comes back empty.
-                for (int id = GetCamera()?.PtzCapabilities?.PresetBase ?? 1; id <= maxCount; id++)
+                // NumberOfPresets ids run from PresetBase. For example, a base of 1 with 8 presets
+                // gives ids 1 to 8, and a base of 0 gives ids 0 to 7. A missing camera or
+                // capability set gives a count of 0, so the list comes back empty.
+                for (int id = GetCamera()?.PtzCapabilities?.PresetBase ?? 1; id < maxCount; id++)
                 {
                     // The name comes from the camera for each id. It may be null when no camera is
                     // available, and the entry is still added.
@@ -428,10 +429,10 @@ namespace GenetecVideoManager.Managers
 
             try
             {
-                int maxCount = GetCamera()?.PtzCapabilities?.NumberOfPresetTours ?? 0;
+                int maxCount = (GetCamera()?.PtzCapabilities?.PresetTourBase ?? 0) + (GetCamera()?.PtzCapabilities?.NumberOfPresetTours ?? 0);
 
-                // Tour ids run from PresetTourBase up to, but excluding, NumberOfPresetTours. For
-                // example, a base of 0 with 4 tours gives ids 0 to 3, each named "Tour number N".
+                // NumberOfPresetTours ids run from PresetTourBase. For example, a base of 0 with 4
+                // tours gives ids 0 to 3 and a base of 1 gives ids 1 to 4, each named "Tour number N".
                 for (int id = GetCamera()?.PtzCapabilities?.PresetTourBase ?? 0; id < maxCount; id++)
                 {
                     string name = string.Format("Tour number {0}", id);
@@ -476,11 +477,14 @@ namespace GenetecVideoManager.Managers
         /// </summary>
         private PtzCoordinatesManager GetPtzCoordinatesManager()
         {
-            if (ptzCoordinatesManager == null)
+            lock (sessionLock)
             {
-                InitPtzCoordinatesManager();
+                if (ptzCoordinatesManager == null)
+                {
+                    InitPtzCoordinatesManager();
+                }
+                return ptzCoordinatesManager;
             }
-            return ptzCoordinatesManager;
         }
 
         /// <summary>

@@ -397,7 +397,7 @@ namespace GenetecVideoManager.Services
                 DownloadBaseUrl = DownloadBaseUrl.Substring(0, DownloadBaseUrl.Length - 1);
             }
 
-            DownloadBaseUrl += $"/download.ashx?file={userID}/{filename}.{GetConvertFormat().ToString().ToLower()}";
+            DownloadBaseUrl += $"/download.ashx?file={userID}/{Uri.EscapeDataString(filename)}.{GetConvertFormat().ToString().ToLower()}";
 
             return DownloadBaseUrl;
         }

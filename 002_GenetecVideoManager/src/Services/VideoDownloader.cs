@@ -146,12 +146,10 @@ namespace GenetecVideoManager.Services
         /// </summary>
         public void StartCleaningTask()
         {
-            if (_ctsDeleteDownload != null)
+            if (Interlocked.CompareExchange(ref _ctsDeleteDownload, new CancellationTokenSource(), null) != null)
             {
                 return;
             }
-
-            _ctsDeleteDownload = new CancellationTokenSource();
 
             int MinutesForCancellationDownload = VideoDownloadHelper.GetMinutesForCancellationDownload();
             _logger.Debug($"Start cleaning task. UserID: {UserID} - Filename: {FileName} - File will be delete in {MinutesForCancellationDownload} minutes.");
@@ -309,6 +307,10 @@ namespace GenetecVideoManager.Services
                     // InProgress or Success rows to Error, so the Draft status stays.
                     StopDownload();
                     ManageDownloadFault();
+                }
+                finally
+                {
+                    DisposeResource();
                 }
 
             }, cancellationToken);

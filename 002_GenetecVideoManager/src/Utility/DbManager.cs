@@ -106,7 +106,8 @@ namespace GenetecVideoManager.Utility
             try
             {
                 _sComm.CommandText = strQuery;
-                _sc.Open();
+                if (_sc.State != ConnectionState.Open)
+                    _sc.Open();
 
                 iRet = Convert.ToInt32(_sComm.ExecuteScalar());
             }
@@ -118,8 +119,9 @@ namespace GenetecVideoManager.Utility
             finally
             {
                 // Closing here matters because the next call opens the same connection again, and
-                // Open throws on a connection that is already open.
-                if (_sc.State == ConnectionState.Open)
+                // Open throws on a connection that is already open. Inside a transaction the
+                // connection stays open until CommitTransaction or RollbackTransaction.
+                if (_sc.State == ConnectionState.Open && _st == null)
                     _sc.Close();
                 // Clearing here stops this call's parameters from leaking into the next call.
                 _sComm.Parameters.Clear();
@@ -185,7 +187,8 @@ namespace GenetecVideoManager.Utility
 
             try
             {
-                _sc.Open();
+                if (_sc.State != ConnectionState.Open)
+                    _sc.Open();
                 var adapter = new SqlDataAdapter(_sComm);
                 adapter.Fill(ds);
             }
@@ -196,7 +199,7 @@ namespace GenetecVideoManager.Utility
             }
             finally
             {
-                if (_sc.State == ConnectionState.Open)
+                if (_sc.State == ConnectionState.Open && _st == null)
                     _sc.Close();
             }
 
@@ -220,7 +223,8 @@ namespace GenetecVideoManager.Utility
 
             try
             {
-                _sc.Open();
+                if (_sc.State != ConnectionState.Open)
+                    _sc.Open();
                 var adapter = new SqlDataAdapter(_sComm);
                 adapter.Fill(ds);
             }
@@ -231,7 +235,7 @@ namespace GenetecVideoManager.Utility
             }
             finally
             {
-                if (_sc.State == ConnectionState.Open)
+                if (_sc.State == ConnectionState.Open && _st == null)
                     _sc.Close();
             }
 
@@ -253,7 +257,8 @@ namespace GenetecVideoManager.Utility
 
             try
             {
-                _sc.Open();
+                if (_sc.State != ConnectionState.Open)
+                    _sc.Open();
                 // Prepare needs an open connection, so it must come after Open.
                 _sComm.Prepare();
                 var adapter = new SqlDataAdapter(_sComm);
@@ -266,7 +271,7 @@ namespace GenetecVideoManager.Utility
             }
             finally
             {
-                if (_sc.State == ConnectionState.Open)
+                if (_sc.State == ConnectionState.Open && _st == null)
                     _sc.Close();
             }
 
@@ -286,7 +291,8 @@ namespace GenetecVideoManager.Utility
 
             try
             {
-                _sc.Open();
+                if (_sc.State != ConnectionState.Open)
+                    _sc.Open();
                 _sComm.ExecuteNonQuery();
             }
             catch (Exception e)
@@ -296,7 +302,7 @@ namespace GenetecVideoManager.Utility
             }
             finally
             {
-                if (_sc.State == ConnectionState.Open)
+                if (_sc.State == ConnectionState.Open && _st == null)
                     _sc.Close();
                 _sComm.Parameters.Clear();
             }
@@ -314,7 +320,8 @@ namespace GenetecVideoManager.Utility
 
             try
             {
-                _sc.Open();
+                if (_sc.State != ConnectionState.Open)
+                    _sc.Open();
                 affectedRows = _sComm.ExecuteNonQuery();
                 
             }
@@ -325,7 +332,7 @@ namespace GenetecVideoManager.Utility
             }
             finally
             {
-                if (_sc.State == ConnectionState.Open)
+                if (_sc.State == ConnectionState.Open && _st == null)
                     _sc.Close();
                 _sComm.Parameters.Clear();
             }
@@ -340,7 +347,8 @@ namespace GenetecVideoManager.Utility
 
             try
             {
-                _sc.Open();
+                if (_sc.State != ConnectionState.Open)
+                    _sc.Open();
                 _sComm.Prepare();
                 _sComm.ExecuteNonQuery();
             }
@@ -351,7 +359,7 @@ namespace GenetecVideoManager.Utility
             }
             finally
             {
-                if (_sc.State == ConnectionState.Open)
+                if (_sc.State == ConnectionState.Open && _st == null)
                     _sc.Close();
                 _sComm.Parameters.Clear();
             }
@@ -371,7 +379,8 @@ namespace GenetecVideoManager.Utility
 
             try
             {
-                _sc.Open();
+                if (_sc.State != ConnectionState.Open)
+                    _sc.Open();
                 _sComm.Prepare();
                 _sComm.ExecuteNonQuery();
 
@@ -398,7 +407,7 @@ namespace GenetecVideoManager.Utility
             }
             finally
             {
-                if (_sc.State == ConnectionState.Open)
+                if (_sc.State == ConnectionState.Open && _st == null)
                     _sc.Close();
                 // Cleared only after the values have been copied out, because clearing drops the
                 // parameters they are read from.
@@ -408,11 +417,13 @@ namespace GenetecVideoManager.Utility
         }
 
         /// <summary>
-        /// Succeeds only while the connection is open; otherwise returns false and leaves _st as it
-        /// was.
+        /// Opens the connection, which the Execute calls then keep open for the transaction until
+        /// CommitTransaction or RollbackTransaction closes it. Returns false when it cannot open.
         /// </summary>
         public bool BeginTransaction()
         {
+            if (_sc.State != ConnectionState.Open)
+                _sc.Open();
             if (_sc.State == ConnectionState.Open)
             {
                 _st = _sc.BeginTransaction();
@@ -440,6 +451,9 @@ namespace GenetecVideoManager.Utility
                     _logger.Warning("error on CommitTransaction", null, e);
                     bRet = false;
                 }
+                _st = null;
+                _sComm.Transaction = null;
+                _sc.Close();
             }
             else
             {
@@ -462,6 +476,9 @@ namespace GenetecVideoManager.Utility
                 catch
                 {
                 }
+                _st = null;
+                _sComm.Transaction = null;
+                _sc.Close();
             }
         }
     }
