@@ -116,6 +116,10 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
 
         protected override void OnStop()
         {
+            // OnStart makes the reconnection timer and adds the broker handler again.
+            this.timer?.Dispose();
+            this.messageBroker.MessageReceived -= MessageBrokerMessageReceived;
+
             sdkEngine.EventReceived -= SdkEngine_EventReceived;
             sdkEngine.LoggedOff -= OnEngineLoggedOff;
             sdkEngine.LoggedOn -= OnEngineLoggedOn;
@@ -442,12 +446,16 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                 };
                 if (cameraAlarmsDictionary.ContainsKey(cameraGuid))
                 {
-                    // Any signal-lost alarm in the list blocks a new one, ended or not, so a
-                    // camera that went offline, online and offline again keeps the first alarm's
-                    // StartTime and EndTime.
-                    if (cameraAlarmsDictionary[cameraGuid].FindIndex(x => x.Code == DefaultAlarmCodeForOffline) < 0)
+                    // An open signal-lost alarm blocks a new one; an ended one is replaced, so a
+                    // camera that went offline, online and offline again gets a new alarm.
+                    int index = cameraAlarmsDictionary[cameraGuid].FindIndex(x => x.Code == DefaultAlarmCodeForOffline);
+                    if (index < 0)
                     {
                         cameraAlarmsDictionary[cameraGuid].Add(cameraAlarmOffline);
+                    }
+                    else if (cameraAlarmsDictionary[cameraGuid][index].EndTime != null)
+                    {
+                        cameraAlarmsDictionary[cameraGuid][index] = cameraAlarmOffline;
                     }
                 }
                 else
@@ -578,9 +586,9 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                 return false;
             }
 
-            // Both sides are HTML-encoded before comparing, because CreateAsset stores the
-            // description encoded.
-            if (!CheckDescriptionIfEqual(WebUtility.HtmlEncode(camera.Description), WebUtility.HtmlEncode(asset.Description)))
+            // Only the camera side is HTML-encoded before comparing, because CreateAsset stores
+            // the description encoded.
+            if (!CheckDescriptionIfEqual(WebUtility.HtmlEncode(camera.Description), asset.Description))
             {
                 return false;
             }
@@ -630,9 +638,8 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                 return false;
             }
 
-            // A null camera IP throws here. The alignment catch then ends the whole pass, so no
-            // updates are sent that round.
-            return ipAddress.Equals(parameter.Value.ToString());
+            // A null camera IP (its video unit not found) counts as different.
+            return string.Equals(ipAddress, parameter.Value.ToString());
         }
 
         private bool CheckCodeIfEqual(string newCode, string oldCode)
@@ -673,9 +680,9 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                 return false;
             }
 
-            // Throws when the registry asset has no Geometry. CreateAsset and the delete request
-            // both send Geometry as null.
-            var p = asset.Geometry.GetPoint();
+            // A registry asset with no Geometry counts as different. CreateAsset and the delete
+            // request both send Geometry as null.
+            var p = asset.Geometry?.GetPoint();
             if (p == null)
             {
                 return false;
@@ -691,7 +698,7 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                 return false;
             }
 
-            var p = asset.Geometry.GetPoint();
+            var p = asset.Geometry?.GetPoint();
             if (p == null)
             {
                 return false;
@@ -790,6 +797,9 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                 updateCamerasCancelTokenSource = new CancellationTokenSource();
             }
 
+            // The loop keeps its own token, so the logoff that cancels it still ends it after a
+            // logon has put a new source in the field.
+            var token = updateCamerasCancelTokenSource.Token;
             Task.Run(() =>
             {
                 DateTime currentTime  = DateTime.Now;
@@ -798,7 +808,7 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                 // time starts at 300 s, which passes the >= check.
                 DateTime lastExecutedTime = DateTime.Now.AddSeconds(-config.UpdateCamerasInterval);
 
-                while (!updateCamerasCancelTokenSource.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     currentTime = DateTime.Now;
                     if ((currentTime - lastExecutedTime).TotalSeconds >= config.UpdateCamerasInterval)
@@ -808,7 +818,7 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                     }
                     Thread.Sleep(1000);
                 }
-            }, updateCamerasCancelTokenSource.Token);
+            }, token);
         }
 
         private void StartDiagnosticStatusTask()
@@ -823,6 +833,7 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                 return;
             }
 
+            var token = sendingDiagnosticStatusCancelTokenSource.Token;
             Task.Run(() =>
             {
                 DateTime currentTime = DateTime.Now;
@@ -830,7 +841,7 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                 // loop then checks once a second.
                 DateTime lastExecutedTime = DateTime.Now.AddSeconds(-config.DiagnosticStatusUpdateInterval);
 
-                while (!sendingDiagnosticStatusCancelTokenSource.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     currentTime = DateTime.Now;
 
@@ -870,7 +881,7 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
 
                     Thread.Sleep(1000);
                 }
-            }, sendingDiagnosticStatusCancelTokenSource.Token);
+            }, token);
         }
 
         private void StartCaptureSnapshotTask()
@@ -885,7 +896,8 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                 return;
             }
 
-            Task.Factory.StartNew(() => TaskCaptureSnapshot(), captureSnapshotCancelTokenSource.Token);
+            var token = captureSnapshotCancelTokenSource.Token;
+            Task.Factory.StartNew(() => TaskCaptureSnapshot(token), token);
         }
 
         /// <summary>
@@ -893,12 +905,12 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
         /// StartCaptureSnapshotTask. Each round's exceptions are caught and logged, so one failing
         /// round does not end the loop.
         /// </summary>
-        private async void TaskCaptureSnapshot()
+        private async void TaskCaptureSnapshot(CancellationToken token)
         {
             // Backdated by one interval so the first capture round runs immediately.
             DateTime lastExecutedTime = DateTime.Now.AddSeconds(-config.SnapshotCaptureInterval);
 
-            while (!captureSnapshotCancelTokenSource.Token.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
@@ -910,16 +922,18 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
 
                         IEnumerable<Guid> cameras = null;
                         lock (lockCameraList)
+                        lock (lockSendDiagnosticStatus)
                         {
                             try
                             {
                                 // Cameras with an open signal-lost alarm (no EndTime) are skipped,
                                 // so snapshots are only requested for cameras not currently marked
-                                // offline. The query is lazy, so the LINQ expression is built
-                                // under the lock, but Any(), Count() and Parallel.ForEach
-                                // enumerate cameraList afterwards, outside the lock.
+                                // offline. The list is copied under the locks, so Any(), Count()
+                                // and Parallel.ForEach afterwards never see an alignment pass or
+                                // a diagnostic pass change cameraList or an alarm list.
                                 cameras = cameraList.Except(cameraAlarmsDictionary.Where(x => x.Value.Any(a => a.Code.Equals(DefaultAlarmCodeForOffline) && a.EndTime == null)).Select(a => a.Key))
-                                                    .Distinct();
+                                                    .Distinct()
+                                                    .ToList();
                             }
                             catch
                             {

@@ -89,11 +89,11 @@ public static class Program
         {
             cancellationTokenSource?.Cancel();
             cancellationTokenSource?.Dispose();
-
-            // Ends the process with -1 on every path, including normal stop, so the rethrown
-            // exception never reaches the runtime's own handler.
-            Environment.Exit(-1);
         }
+
+        // Ends the process with 0 after a normal stop; a failure is rethrown above and reaches
+        // the runtime's own handler instead.
+        Environment.Exit(0);
     }
 
     private static readonly ManualResetEvent canExit = new ManualResetEvent(false);

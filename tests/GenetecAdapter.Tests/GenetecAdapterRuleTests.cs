@@ -20,7 +20,7 @@ namespace GenetecAdapter.Tests
                 var names = new Dictionary<string, string>();
                 void Camera(string name, int id, bool ptz, double lat, string code, string ip, bool assetPtz, double assetLat)
                 {
-                    var guid = h.AddCamera(name, id, ptz, lat: lat, lon: 9.5);
+                    var guid = h.AddCamera(name, id, ptz, lat: lat, lon: 9.5, unit: name != "no unit");
                     h.AddAsset(guid, code, name == "description" ? "other description" : name, ip, assetPtz, assetLat, 9.5);
                     names[guid.ToString()] = name;
                 }
@@ -31,13 +31,15 @@ namespace GenetecAdapter.Tests
                 Camera("ip", 24, false, 45.5, "24", "10.9.9.9", false, 45.5);
                 Camera("no ip parameter", 25, false, 45.5, "25", null, false, 45.5);
                 Camera("location", 26, false, 45.5, "26", Harness.Ip, false, 45.6);
+                // Its video unit no longer lists it, so it has no IP.
+                Camera("no unit", 28, false, 45.5, "28", Harness.Ip, false, 45.5);
                 // Last on the server, so its update closes a pass's updates (sent in server order).
                 Camera("code", 27, false, 45.5, "old 27", Harness.Ip, false, 45.5);
                 h.Start(c => { c.EnableGeographicalLocationManagement = manageLocation; c.EnableSnapshotManagement = false; });
 
                 List<string> Updated() => h.Requests(RequestType.Update).Select(r => names[Harness.AssetsOf(r)[0].ExternalId]).Distinct().ToList();
                 Harness.Until("the update of the last camera", 30, () => Updated().Contains("code"));
-                var expected = new[] { "description", "ptz", "ip", "no ip parameter", "code" }.Concat(manageLocation ? new[] { "location" } : new string[0]);
+                var expected = new[] { "description", "ptz", "ip", "no ip parameter", "no unit", "code" }.Concat(manageLocation ? new[] { "location" } : new string[0]);
                 Assert.Equal(expected.OrderBy(n => n), Updated().OrderBy(n => n));
             }
         }
@@ -64,9 +66,12 @@ namespace GenetecAdapter.Tests
             }
         }
 
-        /// <summary>The alarm's end time: none while offline, the time the camera came back, kept on later passes.</summary>
+        /// <summary>
+        /// The alarm's end time: none while offline, the time the camera came back, kept on later passes; lost again, a
+        /// new alarm opens.
+        /// </summary>
         [Fact]
-        public void TheSignalLostAlarmEndsWhenTheCameraIsBackAndKeepsThatEndTime()
+        public void TheSignalLostAlarmEndsWhenTheCameraIsBackAndANewOneOpensWhenItIsLostAgain()
         {
             using (var h = new Harness())
             {
@@ -86,6 +91,14 @@ namespace GenetecAdapter.Tests
                 Assert.Single(ends);
                 Assert.InRange(ends[0], before, before.AddSeconds(3));
                 Assert.Single(alarm.Select(a => (a.Uid, a.StartTime)).Distinct());
+
+                var sent = h.Alarms(queue, cam).Count;
+                h.Camera(cam)["IsOnline"] = false;
+                h.Save();
+                Harness.Until("two sends of a new open alarm", 30, () => h.Alarms(queue, cam).Skip(sent).Count(a => a.EndTime == null) >= 2);
+                var again = h.Alarms(queue, cam).Skip(sent).SkipWhile(a => a.EndTime != null).ToList();
+                Assert.All(again, a => Assert.Null(a.EndTime));
+                Assert.NotEqual(alarm[0].Uid, Assert.Single(again.Select(a => a.Uid).Distinct()));
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Braroro.Elvovia.TC.Libs.DataModels;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -166,6 +167,23 @@ namespace GenetecAdapter.Tests
         }
 
         [Fact]
+        public void SnapshotRoundsCompleteWhileAlignmentPassesRebuildTheCameraList()
+        {
+            using (var h = new Harness())
+            {
+                for (var i = 0; i < 40; i++)
+                {
+                    h.AddAsset(h.AddCamera("Cam " + i, 500 + i), (500 + i).ToString(), "Cam " + i);
+                }
+
+                // An alignment pass every second clears and refills the camera list while the rounds go through it.
+                h.Start(c => c.EnableAutomaticAssetUpdate = false);
+                Harness.Until("five snapshot rounds of every camera", 180, () => Regex.Matches(h.Log(), "SNAPSHOT retrieved: 40 faulty: 0").Count >= 5);
+                Assert.DoesNotContain("[WRN] TaskCaptureSnapshot", h.Log());
+            }
+        }
+
+        [Fact]
         public void ServerAlarmsAndGroupEventsAreLogged()
         {
             using (var h = new Harness())
@@ -206,8 +224,7 @@ namespace GenetecAdapter.Tests
                 Harness.Until("diagnostics and snapshots", 30, () =>
                     h.Messages<DiagnosticStatusCollection>(h.Config.QueueDiagnostic[0]).Any() && h.Snapshots(h.Config.QueueSnapshot[0]).Any());
 
-                var engine = (Genetec.Sdk.IEngine)typeof(Braroro.Elvovia.TC.GenetecAdapter.GenetecAdapter)
-                    .GetField("sdkEngine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(h.Adapter);
+                var engine = h.Engine;
                 h.Stop();
                 Assert.False(engine.IsConnected);
                 // A pass already running may still finish; after it no task starts another.
@@ -218,6 +235,33 @@ namespace GenetecAdapter.Tests
                 Assert.DoesNotContain("running DIAGNOSTIC task", after);
                 Assert.DoesNotContain("running SNAPSHOT task", after);
                 Assert.DoesNotContain("running GENETEC data alignment task", after);
+            }
+        }
+
+        [Fact]
+        public void ALogonSoonAfterALogoffLeavesOneDiagnosticLoop()
+        {
+            using (var h = new Harness())
+            {
+                h.AddAsset(h.AddCamera("Cam", 72), "72", "Cam");
+                h.Start(c => { c.EnableAutomaticAssetUpdate = false; c.EnableSnapshotManagement = false; });
+                var queue = h.Config.QueueDiagnostic[0];
+                int Sent() => h.Messages<DiagnosticStatusCollection>(queue).Count;
+                int SentIn6Seconds()
+                {
+                    var start = Sent();
+                    System.Threading.Thread.Sleep(6000);
+                    return Sent() - start;
+                }
+
+                Harness.Until("a diagnostic", 30, () => Sent() > 0);
+                var once = SentIn6Seconds();
+
+                // The server drops the engine and it logs on again while the loops sleep.
+                h.Engine.LogOff();
+                h.Engine.BeginLogOn("127.0.0.1", "admin", "secret");
+                Harness.Until("the second logon", 30, () => Regex.Matches(h.Log(), "admin has logged on to").Count == 2);
+                Assert.InRange(SentIn6Seconds(), 1, once + 3);
             }
         }
     }

@@ -83,12 +83,16 @@ namespace GenetecAdapter.Tests
 
         public ServiceUnderTest Adapter { get; private set; }
 
+        /// <summary>The adapter's engine (the stand-in's client), to log it off and on as the server does.</summary>
+        public Genetec.Sdk.IEngine Engine => (Genetec.Sdk.IEngine)typeof(Braroro.Elvovia.TC.GenetecAdapter.GenetecAdapter)
+            .GetField("sdkEngine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(this.Adapter);
+
         private static string SdkLogFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Logger.ApplicationName + "-SDK.log");
 
         private string DirectoryFile => Path.Combine(this.folder, "genetec-sdk.json");
 
         /// <summary>Adds a camera to the server, on the video unit (IP and manufacturer) unless told otherwise.</summary>
-        public Guid AddCamera(string name, int? logicalId = null, bool ptz = false, bool online = true, bool ghost = false, double? lat = null, double? lon = null)
+        public Guid AddCamera(string name, int? logicalId = null, bool ptz = false, bool online = true, bool ghost = false, double? lat = null, double? lon = null, bool unit = true)
         {
             var guid = Guid.NewGuid();
             this.Cameras.Add(new JObject
@@ -96,7 +100,11 @@ namespace GenetecAdapter.Tests
                 ["Guid"] = guid, ["Name"] = name, ["LogicalId"] = logicalId, ["IsPtz"] = ptz, ["IsOnline"] = online,
                 ["IsGhostCamera"] = ghost, ["HiddenFromUI"] = ghost, ["Latitude"] = lat, ["Longitude"] = lon,
             });
-            ((JArray)this.Unit["Cameras"]).Add(guid);
+            if (unit)
+            {
+                ((JArray)this.Unit["Cameras"]).Add(guid);
+            }
+
             return guid;
         }
 
