@@ -418,7 +418,7 @@ namespace GenetecVideoManager.Utility
 
         /// <summary>
         /// Opens the connection, which the Execute calls then keep open for the transaction until
-        /// CommitTransaction or RollbackTransaction closes it. Returns false when it cannot open.
+        /// CommitTransaction or RollbackTransaction closes it. A failing Open throws to the caller.
         /// </summary>
         public bool BeginTransaction()
         {
