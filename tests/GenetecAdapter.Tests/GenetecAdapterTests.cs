@@ -171,14 +171,19 @@ namespace GenetecAdapter.Tests
         {
             using (var h = new Harness())
             {
-                for (var i = 0; i < 40; i++)
+                for (var i = 0; i < 200; i++)
                 {
                     h.AddAsset(h.AddCamera("Cam " + i, 500 + i), (500 + i).ToString(), "Cam " + i);
                 }
 
+                // Parallel snapshot reads each block a pool thread on a Redis call; Mono adds threads too slowly for
+                // StackExchange.Redis to flush those calls in time, so the pool starts with enough of them.
+                System.Threading.ThreadPool.GetMinThreads(out var workers, out var ports);
+                System.Threading.ThreadPool.SetMinThreads(Math.Max(workers, 64), ports);
+
                 // An alignment pass every second clears and refills the camera list while the rounds go through it.
                 h.Start(c => c.EnableAutomaticAssetUpdate = false);
-                Harness.Until("five snapshot rounds of every camera", 180, () => Regex.Matches(h.Log(), "SNAPSHOT retrieved: 40 faulty: 0").Count >= 5);
+                Harness.Until("ten snapshot rounds of every camera", 180, () => Regex.Matches(h.Log(), "SNAPSHOT retrieved: 200 faulty: 0").Count >= 10);
                 Assert.DoesNotContain("[WRN] TaskCaptureSnapshot", h.Log());
             }
         }
