@@ -40,10 +40,10 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
         private readonly ICrypter              security;
         private readonly IMessageBroker        messageBroker;
         private readonly ICameraConfig         cameraConfig;
-        private System.Threading.CancellationTokenSource               captureSnapshotCancelTokenSource;
-        private System.Threading.CancellationTokenSource               sendingDiagnosticStatusCancelTokenSource;
-        private System.Threading.CancellationTokenSource               updateCamerasCancelTokenSource;
-        private System.Threading.Timer               timer;
+        private CancellationTokenSource captureSnapshotCancelTokenSource;
+        private CancellationTokenSource sendingDiagnosticStatusCancelTokenSource;
+        private CancellationTokenSource updateCamerasCancelTokenSource;
+        private Timer timer;
         private System.ComponentModel.IContainer     components;
 
         private readonly object             lockCameraList             = new object();
@@ -74,7 +74,7 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
 
             // Blocks the calling thread forever so the service keeps running outside the service
             // host.
-            System.Threading.Thread.Sleep(Timeout.Infinite);
+            Thread.Sleep(Timeout.Infinite);
         }
 
         protected override void OnStart(string[] args)
@@ -619,7 +619,7 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
             return true;
         }
 
-        private bool CheckPtzIfEqual(bool oldPtz, Asset asset)
+        private bool CheckPtzIfEqual(bool ptz, Asset asset)
         {
             var parameter = asset.Parameters.Where(x => x.Key.Equals("Ptz")).FirstOrDefault();
             if (parameter == null)
@@ -627,7 +627,7 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                 return false;
             }
 
-            return oldPtz == Convert.ToBoolean(parameter.Value);
+            return ptz == Convert.ToBoolean(parameter.Value);
         }
 
         private bool CheckIPAddressIfEqual(string ipAddress, Asset asset)
@@ -658,19 +658,19 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
             return newCode.Equals(oldCode);
         }
 
-        private bool CheckDescriptionIfEqual(string oldDescr, string newDescr)
+        private bool CheckDescriptionIfEqual(string newDescr, string oldDescr)
         {
             // Null and empty count as the same description.
-            if (string.IsNullOrEmpty(oldDescr) && string.IsNullOrEmpty(newDescr))
+            if (string.IsNullOrEmpty(newDescr) && string.IsNullOrEmpty(oldDescr))
             {
                 return true;
             }
-            else if (oldDescr == null || newDescr == null)
+            else if (newDescr == null || oldDescr == null)
             {
                 return false;
             }
 
-            return oldDescr.Equals(newDescr);
+            return newDescr.Equals(oldDescr);
         }
 
         private bool CheckLatitudeIfEqual(double? latitude, Asset asset)
@@ -731,57 +731,56 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
 
         private List<AssetParameter> CreateAssetParameters(CameraAsset camera)
         {
-            var assetParamaters = new List<AssetParameter>();
+            var assetParameters = new List<AssetParameter>();
             if (CreateAssetParameter("IP", camera.IP, out var p))
             {
-                assetParamaters.Add(p);
+                assetParameters.Add(p);
             }
             if (CreateAssetParameter("Url", GetUrl(camera.IP), out p))
             {
-                assetParamaters.Add(p);
+                assetParameters.Add(p);
             }
             if (CreateAssetParameter("Height", cameraConfig.Height, out p))
             {
-                assetParamaters.Add(p);
+                assetParameters.Add(p);
             }
             if (CreateAssetParameter("Ptz", camera.Ptz, out p))
             {
-                assetParamaters.Add(p);
+                assetParameters.Add(p);
             }
             if (CreateAssetParameter("CommunicationsTimeout", cameraConfig.CommunicationsTimeout, out p))
             {
-                assetParamaters.Add(p);
+                assetParameters.Add(p);
             }
             if (CreateAssetParameter("CameraSource", cameraConfig.CameraSource, out p))
             {
-                assetParamaters.Add(p);
+                assetParameters.Add(p);
             }
             if (CreateAssetParameter("DisabledDiagnosticStatusValidation", cameraConfig.DisabledDiagnosticStatusValidation, out p))
             {
-                assetParamaters.Add(p);
+                assetParameters.Add(p);
             }
             if (CreateAssetParameter("GuiId", camera.Guid, out p))
             {
-                assetParamaters.Add(p);
+                assetParameters.Add(p);
             }
             if (CreateAssetParameter("HierarchyId", camera.Guid, out p))
             {
-                assetParamaters.Add(p);
+                assetParameters.Add(p);
             }
             if (CreateAssetParameter("EAMS", true, out p))
             {
-                assetParamaters.Add(p);
+                assetParameters.Add(p);
             }
-            return assetParamaters;
+            return assetParameters;
         }
 
         private bool CreateAssetParameter(string key, object value, out AssetParameter assetParameter)
         {
             // Null values are left out instead of sent as empty parameters, so an asset without an
             // IP has neither IP nor Url.
-            var parameter = value == null ? null : new AssetParameter { Key = key, Value = value };
-            assetParameter = parameter;
-            return parameter != null;
+            assetParameter = value == null ? null : new AssetParameter { Key = key, Value = value };
+            return assetParameter != null;
         }
 
         private string GetUrl(string ip)
@@ -958,7 +957,7 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
                             // retrieve cameras in parallel
                             Parallel.ForEach(
                                 cameras,
-                                new System.Threading.Tasks.ParallelOptions() { MaxDegreeOfParallelism = 50 },
+                                new ParallelOptions() { MaxDegreeOfParallelism = 50 },
                                 cameraGuid => RetrieveCameraSnapshot(cameraGuid, ref countOk, ref countFaulty));
 
                             Logger.Info($"SNAPSHOT retrieved: {countOk} faulty: {countFaulty}");
@@ -1136,13 +1135,13 @@ namespace Braroro.Elvovia.TC.GenetecAdapter
         {
             try
             {
-            var cameraAsset = statusMap.Asset.Get(new AssetExternalKey(cameraGuid.ToString(), cameraConfig.SubSystemUid, AssetType.Cctvcam));
+                var cameraAsset = statusMap.Asset.Get(new AssetExternalKey(cameraGuid.ToString(), cameraConfig.SubSystemUid, AssetType.Cctvcam));
 
-            if (cameraAsset == null)
-            {
-                Logger.Warn($"Diagnostic status cannot be sent: asset for camera {cameraGuid} not found in statusMap");
-                return;
-            }
+                if (cameraAsset == null)
+                {
+                    Logger.Warn($"Diagnostic status cannot be sent: asset for camera {cameraGuid} not found in statusMap");
+                    return;
+                }
 
                 DiagnosticStatusCollection diagnosticStatusCollection = new DiagnosticStatusCollection
                 {

@@ -36,12 +36,12 @@ public static class Program
 
             // Construct DI factory
             var di = new DependencyFactory();
-                    // Unity must be selected before the defaults are registered, and Initialize
-                    // must run before StartServices and before any Resolve below.
-                    di.UseDependencyInjectionUnity()
-                              .UseMicroserviceDefaults()
-                              .Initialize()
-                              .StartServices(cancellationTokenSource.Token);
+            // Unity must be selected before the defaults are registered, and Initialize
+            // must run before StartServices and before any Resolve below.
+            di.UseDependencyInjectionUnity()
+              .UseMicroserviceDefaults()
+              .Initialize()
+              .StartServices(cancellationTokenSource.Token);
 
             // Resolve services.
             var config = di.Resolve<IGenetecAdapterConfig>();
@@ -51,7 +51,7 @@ public static class Program
             var cameraConfig = di.Resolve<ICameraConfig>();
 
             // Create service base object
-            var genetec_adapter = new GenetecAdapter(config, statusMap, crypter, messageBroker, cameraConfig);
+            var genetecAdapter = new GenetecAdapter(config, statusMap, crypter, messageBroker, cameraConfig);
 
             // Run service.
             if (Environment.UserInteractive)
@@ -60,11 +60,11 @@ public static class Program
                 Console.WriteLine("Startup");
                 // In a console session the adapter runs directly, since ServiceBase.Run only works
                 // when launched by the service control manager.
-                genetec_adapter.TestStartup();
+                genetecAdapter.TestStartup();
             }
             else
             {
-                ServiceBase[] servicesToRun = new ServiceBase[] { genetec_adapter };
+                ServiceBase[] servicesToRun = new ServiceBase[] { genetecAdapter };
                 // Blocks until the service control manager stops the service.
                 ServiceBase.Run(servicesToRun);
             }

@@ -33,7 +33,7 @@ namespace Braroro.Elvovia.TC.GenetecAdapter.Model
             {
                 // The exception is not rethrown, so the asset is still created. Properties read
                 // before the failure keep their values and the rest stay null or false. If the
-                // failure comes before line 23, Guid is still null in this message.
+                // failure comes before Guid is set, Guid is still null in this message.
                 Logger.Warn($"unable to read all properties for camera {Guid}", ex);
             }
         }
