@@ -1,3 +1,4 @@
+using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Media.Ptz;
 using Genetec.Sdk.Queries;
@@ -16,27 +17,25 @@ namespace GenetecVideoManager.Managers
     /// </summary>
     public class PtzCoordsProvider
     {
-        private Genetec.Sdk.Engine sdkEngine;
+        private Engine sdkEngine;
         public Guid CameraGuid { get; private set; }
-        private Genetec.Sdk.Media.Ptz.PtzCoordinatesManager ptzCoordinatesManager;
+        private PtzCoordinatesManager ptzCoordinatesManager;
         /// <summary>
         /// Session ids are kept unique. All changes go through sessionLock, but reads of this list
         /// from outside are not locked.
         /// </summary>
-        public System.Collections.Generic.List<string> SessionIDs { get; private set; } = new List<string>();
-        public Camera camera { get; set; }
+        public List<string> SessionIDs { get; private set; } = new List<string>();
+        public Camera Camera { get; set; }
         /// <summary>
-        /// Guards SessionIDs and the creation of the PTZ manager. The camera field is set outside
+        /// Guards SessionIDs and the creation of the PTZ manager. The Camera property is set outside
         /// this lock.
         /// </summary>
         object sessionLock = new object();
 
-        public PtzCoordsProvider(Genetec.Sdk.Engine sdkEngine, Guid cameraGuid)
+        public PtzCoordsProvider(Engine sdkEngine, Guid cameraGuid)
         {
             this.sdkEngine = sdkEngine;
-            // Keeps its own copy of the Guid used for entity lookup, manager initialization and
-            // every log line.
-            this.CameraGuid = new Guid(cameraGuid.ToString());
+            this.CameraGuid = cameraGuid;
         }
 
         /// <summary>
@@ -87,14 +86,14 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.Tilt))
+                if (!CheckSupportedCommand(PtzCommandType.Tilt))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "Up", CameraGuid));
                 // The two numeric arguments are passed as they are to ControlPtz. Here speed goes
                 // in the second argument.
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.Tilt, 0, speed);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.Tilt, 0, speed);
             }
             catch (Exception ex)
             {
@@ -107,12 +106,12 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.Tilt))
+                if (!CheckSupportedCommand(PtzCommandType.Tilt))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "Down", CameraGuid));
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.Tilt, 0, speed);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.Tilt, 0, speed);
             }
             catch (Exception ex)
             {
@@ -125,13 +124,13 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.Tilt))
+                if (!CheckSupportedCommand(PtzCommandType.Tilt))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "Left", CameraGuid));
                 // Here speed goes in the first argument, with 0 as the second.
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.Tilt, speed, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.Tilt, speed, 0);
             }
             catch (Exception ex)
             {
@@ -144,12 +143,12 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.Tilt))
+                if (!CheckSupportedCommand(PtzCommandType.Tilt))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "Right", CameraGuid));
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.Tilt, speed, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.Tilt, speed, 0);
             }
             catch (Exception ex)
             {
@@ -162,13 +161,13 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.TiltStop))
+                if (!CheckSupportedCommand(PtzCommandType.TiltStop))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "StopPanTilt", CameraGuid));
                 // The stop commands take no values, so both arguments are 0.
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.TiltStop, 0, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.TiltStop, 0, 0);
             }
             catch (Exception ex)
             {
@@ -181,14 +180,14 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.Zoom))
+                if (!CheckSupportedCommand(PtzCommandType.Zoom))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "ZoomIn", CameraGuid));
                 // Zoom uses the first argument as the direction: 0 here, and 1 in ZoomOut. The
                 // speed goes in the second argument.
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.Zoom, 0, speed);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.Zoom, 0, speed);
             }
             catch (Exception ex)
             {
@@ -201,12 +200,12 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.Zoom))
+                if (!CheckSupportedCommand(PtzCommandType.Zoom))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "ZoomOut", CameraGuid));
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.Zoom, 1, speed);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.Zoom, 1, speed);
             }
             catch (Exception ex)
             {
@@ -219,12 +218,12 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.ZoomStop))
+                if (!CheckSupportedCommand(PtzCommandType.ZoomStop))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "StopZoom", CameraGuid));
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.ZoomStop, 0, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.ZoomStop, 0, 0);
             }
             catch (Exception ex)
             {
@@ -237,13 +236,13 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.Iris))
+                if (!CheckSupportedCommand(PtzCommandType.Iris))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "CloseIris", CameraGuid));
                 // Iris uses the first argument: 1 here, and 0 in OpenIris. No speed is sent.
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.Iris, 1, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.Iris, 1, 0);
             }
             catch (Exception ex)
             {
@@ -256,12 +255,12 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.Iris))
+                if (!CheckSupportedCommand(PtzCommandType.Iris))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "OpenIris", CameraGuid));
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.Iris, 0, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.Iris, 0, 0);
             }
             catch (Exception ex)
             {
@@ -274,12 +273,12 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.FocusAuto))
+                if (!CheckSupportedCommand(PtzCommandType.FocusAuto))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "AutoFocus", CameraGuid));
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.FocusAuto, 1, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.FocusAuto, 1, 0);
             }
             catch (Exception ex)
             {
@@ -292,13 +291,13 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.Focus))
+                if (!CheckSupportedCommand(PtzCommandType.Focus))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "NearFocus", CameraGuid));
                 // Focus uses the first argument as the direction: 0 for near, and 1 in FarFocus.
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.Focus, 0, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.Focus, 0, 0);
             }
             catch (Exception ex)
             {
@@ -311,12 +310,12 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.Focus))
+                if (!CheckSupportedCommand(PtzCommandType.Focus))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "FarFocus", CameraGuid));
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.Focus, 1, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.Focus, 1, 0);
             }
             catch (Exception ex)
             {
@@ -329,14 +328,14 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.GoToPreset))
+                if (!CheckSupportedCommand(PtzCommandType.GoToPreset))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\" and presetNumber \"{2}\"", "GoToPreset", CameraGuid, presetNumber));
                 // The preset number is passed unchecked. Numbering follows the camera's
                 // PresetBase, as listed by GetPresets.
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.GoToPreset, presetNumber, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.GoToPreset, presetNumber, 0);
             }
             catch (Exception ex)
             {
@@ -349,14 +348,14 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.GoToPresetTour))
+                if (!CheckSupportedCommand(PtzCommandType.GoToPresetTour))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\" and presetTourNumber \"{2}\"", "StartPresetTour", CameraGuid, presetTourNumber));
                 // The tour number is passed unchecked. Numbering follows PresetTourBase, as listed
                 // by GetPresetTours.
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.GoToPresetTour, presetTourNumber, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.GoToPresetTour, presetTourNumber, 0);
             }
             catch (Exception ex)
             {
@@ -369,12 +368,12 @@ namespace GenetecVideoManager.Managers
         {
             try
             {
-                if (!CheckSupportedCommand(Genetec.Sdk.PtzCommandType.GoToPresetTourStop))
+                if (!CheckSupportedCommand(PtzCommandType.GoToPresetTourStop))
                 {
                     return;
                 }
                 Logger.Instance.Info(string.Format("Send command \"{0}\" for camera \"{1}\"", "StopPresetTour", CameraGuid));
-                GetPtzCoordinatesManager().ControlPtz(Genetec.Sdk.PtzCommandType.GoToPresetTourStop, 0, 0);
+                GetPtzCoordinatesManager().ControlPtz(PtzCommandType.GoToPresetTourStop, 0, 0);
             }
             catch (Exception ex)
             {
@@ -425,7 +424,7 @@ namespace GenetecVideoManager.Managers
 
         public List<IdName> GetPresetTours()
         {
-            List<IdName> presets = new List<IdName>();
+            List<IdName> presetTours = new List<IdName>();
 
             try
             {
@@ -436,7 +435,7 @@ namespace GenetecVideoManager.Managers
                 for (int id = GetCamera()?.PtzCapabilities?.PresetTourBase ?? 0; id < maxCount; id++)
                 {
                     string name = string.Format("Tour number {0}", id);
-                    presets.Add(new IdName { Id = id, Name = name });
+                    presetTours.Add(new IdName { Id = id, Name = name });
                 }
             }
             catch
@@ -444,7 +443,7 @@ namespace GenetecVideoManager.Managers
                 // Un problema durante il comando non deve essere bloccante e non deve far frammare il progetto tutto
                 Logger.Instance.Warning(string.Format("Error on read PresetTours for camera \"{0}\"", CameraGuid));
             }
-            return presets;
+            return presetTours;
         }
 
         /// <summary>
@@ -457,17 +456,17 @@ namespace GenetecVideoManager.Managers
         {
             // recupera la telecamera nel caso in cui l'oggetto sia null oppure la connessione sia stata rimossa
             // la connessione viene presa automaticamente dall'engine, in caso di disconnessione dal server l'oggetto camera viene settato come disposed
-            if (camera == null || camera.IsDisposed)
+            if (Camera == null || Camera.IsDisposed)
             {
                 // Riprende la camera genetec
-                camera = (Genetec.Sdk.Entities.Camera)sdkEngine.GetEntity(CameraGuid);
-                if (camera == null)
+                Camera = (Camera)sdkEngine.GetEntity(CameraGuid);
+                if (Camera == null)
                 {
                     Logger.Instance.Warning(string.Format("Unable to retrieve camera \"{0}\"", CameraGuid));
                     return null;
                 }
             }
-            return camera;
+            return Camera;
         }
 
         /// <summary>
@@ -493,7 +492,7 @@ namespace GenetecVideoManager.Managers
         /// the last two cases log the command name here. The caller then returns silently, so an
         /// unsupported command is a no-op, not an error.
         /// </summary>
-        private bool CheckSupportedCommand(Genetec.Sdk.PtzCommandType ptzCommandType)
+        private bool CheckSupportedCommand(PtzCommandType ptzCommandType)
         {
             Camera camera = GetCamera();
             if (camera == null)
