@@ -830,10 +830,10 @@ namespace GenetecVideoManager
                 }
 
                 var snapshotTimeout = ConfigurationManager.AppSettings["QuerySnapshotTimeoutMilliseconds"];
-                int timeoutTimeout = 60000;
-                if (string.IsNullOrWhiteSpace(snapshotTimeout) || !int.TryParse(snapshotTimeout, out timeoutTimeout))
+                int snapshotTimeoutMilliseconds = 60000;
+                if (string.IsNullOrWhiteSpace(snapshotTimeout) || !int.TryParse(snapshotTimeout, out snapshotTimeoutMilliseconds))
                 {
-                    timeoutTimeout = 60000;
+                    snapshotTimeoutMilliseconds = 60000;
                 }
 
                 var query = _sdkEngine.ReportManager
@@ -847,7 +847,7 @@ namespace GenetecVideoManager
                     1,
                     _snapshotWidth);
 
-                var queryCompleted = query.Query(timeoutTimeout);
+                var queryCompleted = query.Query(snapshotTimeoutMilliseconds);
                 var dataTable = queryCompleted.Data;
 
                 if (!queryCompleted.Success || dataTable == null || dataTable.Rows.Count <= 0)
@@ -873,9 +873,8 @@ namespace GenetecVideoManager
                         continue;
                     }
 
-                    if (row.ItemArray[2] is byte[])
+                    if (row.ItemArray[2] is byte[] jpgSnapshot)
                     {
-                        byte[] jpgSnapshot = (byte[])row.ItemArray[2];
                         if (jpgSnapshot.Length == 0)
                         {
                             log.AddOrUpdate("Snapshot length==0 for camera: " + camera.Guid);
@@ -1796,15 +1795,15 @@ namespace GenetecVideoManager
 
                 snapshotString = GetSnapshotString(snapshotTmpName);
 
-                List<string> messageConTent = new List<string>();
-                messageConTent.Add(snapshotTmpName);
-                messageConTent.Add(snapshotString);
+                List<string> messageContent = new List<string>();
+                messageContent.Add(snapshotTmpName);
+                messageContent.Add(snapshotString);
 
                 Logger.Instance.Info("Sendig socket message type 'Bookmark' with snapshotTmpName: " + snapshotTmpName);
 
                 if (!isUpdate)
                 {
-                    WebSocketSendMessage(session, PlayerMessageType.Bookmark, messageConTent);
+                    WebSocketSendMessage(session, PlayerMessageType.Bookmark, messageContent);
                 }
             }
             catch (Exception ex)
@@ -1930,13 +1929,13 @@ namespace GenetecVideoManager
         {
             Task.Factory.StartNew(() =>
             {
-                DateTime utcStartDt = DateTime.Now.AddSeconds(-5);
+                DateTime startDt = DateTime.Now.AddSeconds(-5);
                 while (!cancellationToken.IsCancellationRequested)
                 {
-                    DateTime utcNow = DateTime.Now;
-                    if ((utcNow - utcStartDt).TotalSeconds >= 5)
+                    DateTime now = DateTime.Now;
+                    if ((now - startDt).TotalSeconds >= 5)
                     {
-                        utcStartDt = utcNow;
+                        startDt = now;
                         Logger.Instance.Debug("-------------------------- START TASK COUNT --------------------------");
 
                         if (ptzManager != null)

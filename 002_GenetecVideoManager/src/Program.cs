@@ -19,8 +19,8 @@ namespace GenetecVideoManager
 
       if (Environment.UserInteractive)
       {
-        var _genetecVideoManager = new GenetecVideoManager();
-        _genetecVideoManager.TestStartupAndStop(args);
+        var genetecVideoManager = new GenetecVideoManager();
+        genetecVideoManager.TestStartupAndStop(args);
       }
       else
       {

@@ -24,12 +24,12 @@ namespace GenetecVideoManager.DataModel
         public Guid CameraId { get; }
 
 
-        private System.Timers.Timer timerExpiration;
+        private Timer timerExpiration;
 
         public LockManager(Guid cameraId)
         {
             CameraId = cameraId;
-            this.timerExpiration = new System.Timers.Timer();
+            this.timerExpiration = new Timer();
         }
         
         public bool IsStillInLock()

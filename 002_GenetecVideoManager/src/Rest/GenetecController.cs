@@ -30,36 +30,36 @@ namespace GenetecVideoManager.Rest
         {
             Logger.Instance.Debug("||GenetecController||DeleteVideo||" + 
                 string.Format("Receive Rest request DeleteVideo. UserID: '{0}' - FileName: '{1}'", userID, fileName));
-            var stateMgs = "Error";
+            var stateMsg = "Error";
             if (string.IsNullOrWhiteSpace(fileName))
             {
-                stateMgs = "FileName is null or empty. No media deleted.";
-                Logger.Instance.Debug(stateMgs);
-                return stateMgs;
+                stateMsg = "FileName is null or empty. No media deleted.";
+                Logger.Instance.Debug(stateMsg);
+                return stateMsg;
             }
 
             // Rejects names with path separators or other characters invalid in a file name, so
             // the name cannot point outside a single folder entry.
             if (!IsPlainFileName(fileName))
             {
-                stateMgs = string.Format("FileName not valid. FileName: '{0}'. No media deleted.", fileName);
-                Logger.Instance.Debug(stateMgs);
-                return stateMgs;
+                stateMsg = string.Format("FileName not valid. FileName: '{0}'. No media deleted.", fileName);
+                Logger.Instance.Debug(stateMsg);
+                return stateMsg;
             }
 
             // User IDs must be positive.
             if (userID <= 0)
             {
-                stateMgs = string.Format("UserID not valid. UserID: '{0}'. No media deleted.",
+                stateMsg = string.Format("UserID not valid. UserID: '{0}'. No media deleted.",
                     userID);
-                Logger.Instance.Debug(stateMgs);
-                return stateMgs;
+                Logger.Instance.Debug(stateMsg);
+                return stateMsg;
             }
 
             DownloadRepository.CancellDownloadFile(userID, fileName);
 
-            stateMgs = "OK";
-            return stateMgs;
+            stateMsg = "OK";
+            return stateMsg;
         }
 
         /// <summary>
@@ -70,33 +70,33 @@ namespace GenetecVideoManager.Rest
         {
             Logger.Instance.Debug("||GenetecController||CancelDownload||" + 
                 string.Format("Receive Rest request CancelDownload. UserID: '{0}' - FileName: '{1}'", userID, fileName));
-            var stateMgs = "Error";
+            var stateMsg = "Error";
             if (string.IsNullOrWhiteSpace(fileName))
             {
-                stateMgs = "FileName is null or empty. No media deleted.";
-                Logger.Instance.Debug(stateMgs);
-                return stateMgs;
+                stateMsg = "FileName is null or empty. No media deleted.";
+                Logger.Instance.Debug(stateMsg);
+                return stateMsg;
             }
 
             if (!IsPlainFileName(fileName))
             {
-                stateMgs = string.Format("FileName not valid. FileName: '{0}'. No media deleted.", fileName);
-                Logger.Instance.Debug(stateMgs);
-                return stateMgs;
+                stateMsg = string.Format("FileName not valid. FileName: '{0}'. No media deleted.", fileName);
+                Logger.Instance.Debug(stateMsg);
+                return stateMsg;
             }
 
             if (userID <= 0)
             {
-                stateMgs = string.Format("UserID not valid. UserID: '{0}'. No media deleted.",
+                stateMsg = string.Format("UserID not valid. UserID: '{0}'. No media deleted.",
                     userID);
-                Logger.Instance.Debug(stateMgs);
-                return stateMgs;
+                Logger.Instance.Debug(stateMsg);
+                return stateMsg;
             }
 
             DownloadRepository.StopDownload(userID, fileName);
 
-            stateMgs = "OK";
-            return stateMgs;
+            stateMsg = "OK";
+            return stateMsg;
         }
 
         /// <summary>
@@ -107,39 +107,39 @@ namespace GenetecVideoManager.Rest
         {
             Logger.Instance.Debug("||GenetecController||StartDownload||" + 
                 string.Format("Receive Rest request StartDownload. UserID: '{0}' - FileName: '{1}'", userID, fileName));
-            var stateMgs = "Error";
+            var stateMsg = "Error";
             try
             {
                 if (!IsPlainFileName(fileName))
                 {
-                    stateMgs = string.Format("FileName not valid. FileName: '{0}'. No media deleted.", fileName);
-                    Logger.Instance.Debug(stateMgs);
-                    return stateMgs;
+                    stateMsg = string.Format("FileName not valid. FileName: '{0}'. No media deleted.", fileName);
+                    Logger.Instance.Debug(stateMsg);
+                    return stateMsg;
                 }
 
                 // Returns "Error. File not found" when the user's downloaded file does not exist.
                 if (!File.Exists(VideoDownloadHelper.GetDownloadedFilePath(userID, fileName)))
                 {
-                    return stateMgs += ". File not found";
+                    return stateMsg += ". File not found";
                 }
 
                 if (string.IsNullOrWhiteSpace(fileName))
                 {
-                    stateMgs = "FileName is null or empty. No media deleted.";
-                    Logger.Instance.Debug(stateMgs);
-                    return stateMgs;
+                    stateMsg = "FileName is null or empty. No media deleted.";
+                    Logger.Instance.Debug(stateMsg);
+                    return stateMsg;
                 }
 
                 if (userID <= 0)
                 {
-                    stateMgs = string.Format("UserID not valid. UserID: '{0}'. No media deleted.", userID);
-                    Logger.Instance.Debug(stateMgs);
-                    return stateMgs;
+                    stateMsg = string.Format("UserID not valid. UserID: '{0}'. No media deleted.", userID);
+                    Logger.Instance.Debug(stateMsg);
+                    return stateMsg;
                 }
 
                 DownloadRepository.RestartCleanigTaskForDownloader(userID, fileName);
 
-                stateMgs = "OK";
+                stateMsg = "OK";
             }
             catch (System.Exception ex)
             {
@@ -148,7 +148,7 @@ namespace GenetecVideoManager.Rest
                     string.Format("Exception: {0}", ex), null, null);
             }
 
-            return stateMgs;
+            return stateMsg;
         }
 
         /// <summary>

@@ -190,7 +190,7 @@ namespace GenetecVideoManager.Services
                 string Message = "Error on convertion";
                 // Every result other than Success, PartialSuccess and Cancelled keeps this status
                 // and progress 0.
-                int StatusId = 1;
+                int StatusId = (int)DownloadStatus.Error;
                 int ProgressionValue = 0;
 
                 switch (e.Result)

@@ -18,7 +18,7 @@ namespace GenetecVideoManager.Services
     public class VideoDownloader
     {
         private Logger _logger;
-        private Genetec.Sdk.Engine _sdkEngine;
+        private Engine _sdkEngine;
         private Camera _camera;
 
         private VideoExporter _exporter;
@@ -279,9 +279,7 @@ namespace GenetecVideoManager.Services
                     string downloadedFilePath = VideoDownloadHelper.GetDownloadedFilePath(UserID, FileName);
 
                     //Verify if file was copied in downloaded folder
-                    bool IsReadyForDownload = CheckIfDownloadFileIsReady();
-
-                    if (!IsReadyForDownload)
+                    if (!CheckIfDownloadFileIsReady())
                     {
                         _logger.Debug("File '" + downloadedFilePath + "' not found. File cannot be downloaded.");
                         ManageDownloadFault();

@@ -175,7 +175,7 @@ namespace GenetecVideoManager.Services
       try
       {
         // Integer division truncates, so 2.5 GB gives 2 and 1.9 GB gives 1.
-        _gigabyteTransfered = e.TotalBytesTransfered / 1024 / 1024/ 1024;//convert from Bytes to Gigabyte
+        _gigabyteTransfered = e.TotalBytesTransfered / VideoDownloadHelper.GigabyteValue;//convert from Bytes to Gigabyte
         // A transfer past 2 GB cancels the export.
         if(_gigabyteTransfered >= 2)
         {

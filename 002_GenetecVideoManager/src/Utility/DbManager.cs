@@ -385,7 +385,7 @@ namespace GenetecVideoManager.Utility
                 _sComm.ExecuteNonQuery();
 
                 // A null dictionary skips reading back the parameter values.
-                if (vParameters != (Dictionary<string, object>)null)
+                if (vParameters != null)
                 {
                     Dictionary<string, object> ovParameters = new Dictionary<string, object>();
 
