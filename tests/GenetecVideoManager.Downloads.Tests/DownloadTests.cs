@@ -50,12 +50,13 @@ namespace Downloads.Tests
             const int user = 7201;
             using (var player = new Player())
             {
+                // As a double click does, the second request goes out before the first is answered.
                 player.Download(user, "clip", Recent, TimeSpan.FromMinutes(3));
-                Assert.Equal(PlayerMessageType.DownloadStarted, player.Answer().Type);
+                player.Download(user, "clip", Recent, TimeSpan.FromMinutes(3));
+                var answers = new[] { player.Answer().Type, player.Answer().Type };
+                Assert.Contains(PlayerMessageType.DownloadStarted, answers);
+                Assert.Contains(PlayerMessageType.Downloading, answers);
                 var seen = new List<Row> { WaitForRow(user, "clip", r => r.StatusID == 2, 10, "the download's row") };
-
-                player.Download(user, "clip", Recent, TimeSpan.FromMinutes(3));
-                Assert.Equal(PlayerMessageType.Downloading, player.Answer().Type);
 
                 Wait.Until(() =>
                 {

@@ -53,6 +53,8 @@ namespace GenetecVideoManager.Services
             }
 
             _ctsDownload = new CancellationTokenSource();
+            // Set before the task starts, so a request handled meanwhile finds the download running.
+            IsDownloading = true;
             TaskDownload(dateTimeRange, _ctsDownload.Token);
         }
 
@@ -228,18 +230,14 @@ namespace GenetecVideoManager.Services
             {
                 try
                 {
-                    if (IsDownloading)
-                    {
-                        return;
-                    }
-
                     // Validate Conditions for Start Download
                     if (!_sdkEngine.IsConnected)
                     {
                         // In this case and the null-range case nothing is written to the database;
-                        // the instance is only flagged for removal.
+                        // the instance is only flagged for removal and stops counting as downloading.
                         _logger.Debug("GenetecSdk is not connected. No media downloaded.");
                         IsToDelete = true;
+                        IsDownloading = false;
                         return;
                     }
 
@@ -247,6 +245,7 @@ namespace GenetecVideoManager.Services
                     {
                         _logger.Debug("DateTimeRange for download is not valid. No media downloaded.");
                         IsToDelete = true;
+                        IsDownloading = false;
                         return;
                     }
 
@@ -257,7 +256,6 @@ namespace GenetecVideoManager.Services
                     // The row must exist before export and conversion start, because their
                     // progress updates target it.
                     RegisterStartDownloadOnDB();
-                    IsDownloading = true;
 
                     //Export
                     _exporter = new VideoExporter(_sdkEngine, _camera, dateTimeRange, UserID, FileName);
